@@ -1,0 +1,56 @@
+namespace DrariRio
+{
+namespace Profiler {
+
+#pragma warning disable 169		// 'field' is never used
+#pragma warning disable 414		// The private field 'field' is assigned but its value is never used
+
+//====================================================================
+
+[DrariRio.Types.CommandInfo("dbgSym", "", "Debug symbol commands")]
+public class DummyDbgSym {
+	DrariRio.Types.ICommander hci;
+private unsafe void* m_hProcess;
+private uint m_processId;
+
+public DummyDbgSym(DrariRio.Types.ICommander hci) {
+    this.hci = hci;
+}
+
+/// <summary>
+/// Placeholder symbol handler: Init always returns 0 and Uninit always 1, whatever the process id.
+/// </summary>
+[DrariRio.Types.CommandInfo]
+public int	Init(uint processId) {
+	int ret = 0;
+	return ret;
+}
+
+[DrariRio.Types.CommandInfo]
+public int	Uninit() {
+	int ret = 1;
+	return ret;
+}
+
+}//end class DummyDbgSym
+
+
+/// <summary>
+/// Registers the profiler command objects with the commander; the trace buffer goes first.
+/// </summary>
+public class MyModule {
+	public static void	Init(Types.ICommander ic)
+	{
+		TraceBufferCommands traceBufferCommands = null;
+
+		traceBufferCommands = new TraceBufferCommands(ic);
+		ic.AddCommandObject(traceBufferCommands);
+		ic.AddCommandObject(new ManagedDebugInfo(ic));
+		Module1.MyModule_Init(ic);
+		ic.AddCommandObject(new DummyDbgSym(ic));
+	}
+}//end member class MyModule
+
+}//end namespace Profiler
+
+}//end namespace DrariRio

@@ -1,0 +1,12 @@
+using util;
+using DrariRio.Types;
+
+namespace procore
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class ProcoreStub
+    {
+    }
+}
