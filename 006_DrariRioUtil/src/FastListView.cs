@@ -155,6 +155,8 @@ namespace DrariRio.Util
         public bool bBarChart = true;
 
         static bool bNewStyleExport;
+        public const int TEXT = (int)Align.Left;
+        public const int TEXT_R = (int)Align.Right;
 
         public FastTreeView(String settingsFileBasename, Object itemContext)
             : base(settingsFileBasename)
@@ -856,7 +858,7 @@ namespace DrariRio.Util
                 case 0x204E:    //! reflected WM_NOTIFY
                     {
                         Win32.NMHDR* pnmhdr = (Win32.NMHDR*)(void*)(IntPtr)m.LParam;
-                            switch (pnmhdr->code)
+                            switch ((int)pnmhdr->code)
                             {
                                 case Win32.NM_DBLCLK:
                                 case Win32.NM_CLICK:
@@ -878,7 +880,7 @@ namespace DrariRio.Util
                                         if (!buttonRect.Contains(pt)) break;
                                         // A single click toggles the node and still reaches base
                                         // handling. A double click on the button is swallowed.
-                                        if (pnmhdr->code == Win32.NM_CLICK)
+                                        if ((int)pnmhdr->code == Win32.NM_CLICK)
                                         {
                                             DoExpandCollapse(row);
                                             break;

@@ -41,6 +41,7 @@ namespace DrariRio.Util
         public const int WM_LBUTTONDBLCLK = 0x0203;
         public const int WM_MDIMAXIMIZE = 0x0225;
         public const int WM_MOUSEHOVER = 0x02A1;
+        public const int SB_GETRECT = 0x0400 + 10;
 
         public const int NM_CLICK = -2;
         public const int NM_DBLCLK = -3;
