@@ -184,7 +184,7 @@ namespace DrariRio
 				// for classes, there is no method info, so we need to add an entry
 				if(ci == null)
 				{
-					ci = new CommandInfo(Misc.TrimTypeName(commandObject.GetType().ToString()));
+					ci = new CommandInfo(Util.Misc.TrimTypeName(commandObject.GetType().ToString()));
 					if(mci == null)
 					{
 						mci = new CommandInfo(m.Name);
@@ -211,7 +211,7 @@ namespace DrariRio
 					string sClass = ci.name;
 					if (sClass == string.Empty)
 					{
-						sClass = Misc.TrimTypeName(commandObject.GetType().ToString());
+						sClass = Util.Misc.TrimTypeName(commandObject.GetType().ToString());
 					}
 
 
@@ -224,13 +224,13 @@ namespace DrariRio
 					{
 						// Each parameter is followed by ", ", so "string s" is written as "string
 						// s, " and the trailing separator is kept.
-						sb.Append(string.Format("{0} {1}, ", Misc.TrimTypeName(p.ParameterType.ToString()), p.Name));
+						sb.Append(string.Format("{0} {1}, ", Util.Misc.TrimTypeName(p.ParameterType.ToString()), p.Name));
 					}
 					item.SubItems.Add(sb.ToString());
 
 					item.SubItems.Add(mci.description);
 
-					item.SubItems.Add(Misc.TrimTypeName(m.ReturnType.ToString()));
+					item.SubItems.Add(Util.Misc.TrimTypeName(m.ReturnType.ToString()));
 
 					item.SubItems.Add(mci.usage);
 

@@ -578,7 +578,7 @@ namespace DrariRio {
 	    void
 	    MenuHit_Help(Object obj, EventArgs ea) {
 			MenuItem	mi				=	(MenuItem) obj;
-			string		theExe			=	Process.GetCurrentProcess().MainModule.FileName;
+			string		theExe			=	Application.ExecutablePath;
 
 			string		theExePath		=	Path.GetDirectoryName(theExe);
 
@@ -655,7 +655,7 @@ namespace DrariRio {
 					break;
 
 				case "About DrariRio ..."		:
-					string	theFile		=	Process.GetCurrentProcess().MainModule.FileName;
+					string	theFile		=	Application.ExecutablePath;
 					DateTime theLdt		=	File.GetLastWriteTime(theFile);
 					
 					Assembly myAssembly 			= GetType().Assembly;

@@ -185,7 +185,7 @@ namespace DrariRio
 				get
 				{
 					string fileName;
-					fileName = Process.GetCurrentProcess().MainModule.FileName;
+					fileName = Application.ExecutablePath;
 					string path = Path.GetDirectoryName(fileName);
 					return path;
 				}
