@@ -322,10 +322,10 @@ public class TraceEvent
 			"GarbageCollectionStarted",         // 72
 			"GarbageCollectionFinished",        // 73
 			"SurvivingReferences",              // 74
-			"BigDataHeader",                    // 75
-			"BigDataContent",                   // 76
-			"Checkpoint",                       // 77
-			"Snapshot",                         // 78
+			"Checkpoint",                       // 75
+			"Snapshot",                         // 76
+			"BigDataHeader",                    // 77
+			"BigDataContent",                   // 78
 			"",                                 // 79
 			"",                                 // 80
 			"",                                 // 81

@@ -627,6 +627,30 @@ namespace DrariRio.Viewers {
 
     void ITraceViewer.UpdateBegin() {
     }
+    // A Snapshot event (data_0 its number, time64 its FILETIME) starts a snapshot; the BigData
+    // ObjectReferences (objectId, classId, cObjectRefs, refs...) and RootReferences (cRoots,
+    // ids...) after it fill it. pLast is the last event, as in CallTreeViewer.
+    unsafe void ITraceViewer.UpdateDo (CTraceEvent* pFirst, CTraceEvent* pLast) {
+      for (CTraceEvent* p = pFirst; p <= pLast; p += 1 + (p->cBlockXtra < 255 ? p->cBlockXtra : p->data_0)) {
+        if (p->type == TraceEvent.Snapshot) {
+          curSnapshot = new Snapshot (curSnapshot, p->data_0, p->time64);
+          mainView.AddTop (curSnapshot);
+        } else if (p->type == TraceEvent.BigDataHeader) {
+          byte eventId;
+          uint* pBuf;
+          if (!Main.fastBuffer.GetBigEvent (p, &eventId, &pBuf))
+            cFailure++;
+          else if (eventId == TraceEvent.ObjectReferences || eventId == TraceEvent.RootReferences) {
+            if (curSnapshot == null)
+              cFailure++;
+            else if (eventId == TraceEvent.ObjectReferences)
+              curSnapshot.AddClrObj (pBuf[0], pBuf[1], (int)pBuf[2], pBuf + 3);
+            else
+              curSnapshot.AddRootReferences (pBuf[0], pBuf + 1);
+          }
+        }
+      }
+    }
     void ITraceViewer.UpdateEnd() {
       if (curSnapshot != null)
         curSnapshot.UpdateEnd();

@@ -4525,7 +4525,7 @@ namespace DrariRio.Viewers
         {
           DisplayNode.ExportType [] et = new DisplayNode.ExportType [] 
           {
-            DisplayNode.ExportType.Csv, DisplayNode.ExportType.Text, default(DisplayNode.ExportType)
+            DisplayNode.ExportType.csv, DisplayNode.ExportType.xml, default(DisplayNode.ExportType)
           };
 
           StreamWriter sw = new StreamWriter(filename);
