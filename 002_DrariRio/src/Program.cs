@@ -24,6 +24,7 @@ namespace DrariRio
 			ic.SetVar("@SettingDir", settingDir);
 
 			Globals.Open();
+			Profiler.MyModule.Init(ic);
 			ic.AddCommandObject(new ControlValueCommands(ic));
 			ic.AddCommandObject(new CurDirCommands());
 			ic.AddCommandObject(new DialogCommands());
