@@ -185,9 +185,10 @@ namespace DrariRio.Tests
 
 		IEnumerable<CTraceEvent> Calls()
 		{
-			// Thread 1: A calls B twice; thread 2: A once.
+			// Thread 1: A calls B twice; thread 2: A once, making an object of a reference type.
 			return new[] {
 				Ev(TraceEvent.FunctionEnter, 1, 0xA, 100), Ev(TraceEvent.FunctionEnter, 2, 0xA, 150),
+				new CTraceEvent { type = TraceEvent.ObjectAllocated, runId = 2, objectId = 0x500, classId = 7 },
 				Ev(TraceEvent.FunctionEnter, 1, 0xB, 200), Ev(TraceEvent.FunctionLeave, 1, 0xB, 500),
 				Ev(TraceEvent.FunctionLeave, 2, 0xA, 450), Ev(TraceEvent.FunctionEnter, 1, 0xB, 600),
 				Ev(TraceEvent.FunctionLeave, 1, 0xB, 700), Ev(TraceEvent.FunctionLeave, 1, 0xA, 1000) };
@@ -213,7 +214,8 @@ namespace DrariRio.Tests
 			Has(lines, "\"thread 1, 2 call nodes\",0,100.0%,0.900,");
 			Has(lines, "\"thread 2, 1 call nodes\",0,100.0%,0.300,");
 			Has(lines, "Funca,1,100.00 %,0.900,");
-			Has(lines, "Funca,1,100.00 %,0.300,");
+			// ... native blocks net, gross, leaked, managed objects, boxes.
+			Has(lines, "Funca,1,100.00 %,0.300,100.00 %,0.300,0,0,0,1,0,");
 			Has(lines, "[self],1,55.56 %,0.500,");
 			Has(lines, "Funcb,2,44.44 %,0.400,44.44 %,0.200,");
 
@@ -225,6 +227,34 @@ namespace DrariRio.Tests
 			string csv2 = Path.Combine(dir, "tree2.csv");
 			((CallTreeViewer)reopened).Export("CallTree", csv2, 0, true, true);
 			Assert.Equal(File.ReadAllText(csv), File.ReadAllText(csv2));
+			((Form)viewer).Dispose();
+			((Form)reopened).Dispose();
+		}
+
+		[Fact]
+		public void CallExplorerFileHoldsTheProgramsSymbolReader()
+		{
+			// As SharedBuffer.Create leaves it: attached to the slow buffer and its line count.
+			Profiler.DebugInfoCommands symbols = new Profiler.DebugInfoCommands(ci);
+			uint lines = 0;
+			symbols.SlowBuffer_Attach(Path.Combine(dir, "slow"), &lines);
+			Main.debugInfo = symbols;
+			ITraceViewer viewer = Create("CallExplorer");
+			Feed(viewer, Calls());
+			string file = Path.Combine(dir, "run.callExplorer");
+			try
+			{
+				viewer.SaveSelf(file);
+			}
+			finally
+			{
+				symbols.SlowBuffer_Detach();
+			}
+			ITraceViewer reopened = Create("CallExplorer");
+			reopened.OpenSelf(file);
+			((CallTreeViewer)viewer).Export("CallTree", file + "1.csv", 0, true, true);
+			((CallTreeViewer)reopened).Export("CallTree", file + "2.csv", 0, true, true);
+			Assert.Equal(File.ReadAllText(file + "1.csv"), File.ReadAllText(file + "2.csv"));
 			((Form)viewer).Dispose();
 			((Form)reopened).Dispose();
 		}

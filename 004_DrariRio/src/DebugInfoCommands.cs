@@ -61,6 +61,7 @@ public class DebugInfoCommands: DrariRio.Types.ISlowBuffer, DrariRio.Types.IDebu
 	/// Points at the writer's count of lines written to the log; Refresh reads until cDefinesRead
 	/// catches up with it.
 	/// </summary>
+	[System.NonSerialized]
 	unsafe private uint*		p_cDefinesWritten;
 	uint						cDefinesRead = 0;
 	readonly AppInfo			appInfo;

@@ -1827,8 +1827,8 @@ namespace DrariRio.Viewers
           case 7:   return this.NativeBlocksAlloc();
           case 8:   return this.NativeBlocksLeak();
 
-          case 9:   return this.AllocTotalBoxVal();   // boxed objects
-          case 10:  return this.AllocTotalRefObj();   // reference objects
+          case 9:   return this.AllocTotalRefObj();   // reference objects
+          case 10:  return this.AllocTotalBoxVal();   // boxed objects
 
           case 11:  return this.TotalThrow;
           case 12:  return this.TotalUnwind;
