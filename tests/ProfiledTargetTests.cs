@@ -22,20 +22,12 @@ namespace DrariRio.Tests
 		CommandInterpreter ci = new CommandInterpreter();
 		string dir = Path.Combine(Path.GetTempPath(), "targettest_" + Guid.NewGuid().ToString("N"));
 
-		class Inline : ISynchronizeInvoke
-		{
-			public bool InvokeRequired { get { return false; } }
-			public IAsyncResult BeginInvoke(Delegate d, object[] a) { throw new NotSupportedException(); }
-			public object EndInvoke(IAsyncResult r) { throw new NotSupportedException(); }
-			public object Invoke(Delegate d, object[] a) { return d.DynamicInvoke(a); }
-		}
-
 		public ProfiledTargetTests()
 		{
 			Directory.CreateDirectory(dir);
 			ci.AddOutput(s => { lock (output) output.Append(s); });
 			Main.commander = ci;
-			Main.synchronizeInvoke = new Inline();
+			Main.synchronizeInvoke = new DirectInvoke();
 			Main.viewerHost = null;
 			MyModule.Init(ci);
 		}

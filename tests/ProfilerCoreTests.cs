@@ -31,13 +31,9 @@ namespace DrariRio.Tests
 		string title = "";
 
 		// Runs ThreadSafeCommand inline and keeps the title, for the exit notice.
-		class Host : ISynchronizeInvoke, IViewerHost
+		class Host : DirectInvoke, IViewerHost
 		{
 			public ProfilerCoreTests t;
-			public bool InvokeRequired { get { return false; } }
-			public IAsyncResult BeginInvoke(Delegate d, object[] a) { throw new NotSupportedException(); }
-			public object EndInvoke(IAsyncResult r) { throw new NotSupportedException(); }
-			public object Invoke(Delegate d, object[] a) { return d.DynamicInvoke(a); }
 			public void SetTitle(string s) { t.title = s; }
 			public void OnObjectDying(object o) { }
 			public string GetTimeStr(ulong ticks, ulong clkFreq) { return ""; }
