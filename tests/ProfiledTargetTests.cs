@@ -49,7 +49,8 @@ namespace DrariRio.Tests
 			return f();
 		}
 
-		// Every entry written since the last call, as the viewers get them (BigData payloads gathered).
+		// Every entry written since the last call, as the viewers step over them (BigData payloads
+		// gathered, and the cBlockXtra entries after one).
 		List<KeyValuePair<CTraceEvent, uint[]>> ReadNew()
 		{
 			var events = new List<KeyValuePair<CTraceEvent, uint[]>>();
@@ -57,7 +58,7 @@ namespace DrariRio.Tests
 			CTraceEvent* low, high;
 			range.ReadRangeBegin(false);
 			while (range.ReadRange(&low, &high))
-				for (CTraceEvent* e = low; e <= high; e++)
+				for (CTraceEvent* e = low; e <= high; e += 1 + e->cBlockXtra)
 				{
 					byte id;
 					uint* buf;
@@ -68,6 +69,8 @@ namespace DrariRio.Tests
 						for (int i = 0; i < words.Length; i++)
 							words[i] = buf[i];
 					}
+					else if (e->cBlockXtra > 0)
+						words = Enumerable.Range(4, 4 * e->cBlockXtra).Select(i => e->rawData((uint)i)).ToArray();
 					events.Add(new KeyValuePair<CTraceEvent, uint[]>(*e, words));
 				}
 			range.ReadRangeEnd();
@@ -75,7 +78,7 @@ namespace DrariRio.Tests
 		}
 
 		[Fact]
-		public void ProfiledTarget_HeldResumedRecordsItsWorkSnapshotsAndExits()
+		public void ProfiledTarget_HeldResumedRecordsItsWorkAndBlocksSnapshotsAndExits()
 		{
 			string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../bin/ProfiledTarget/ProfiledTarget.exe"));
 			string name = "TargetTest_" + Process.GetCurrentProcess().Id;
@@ -93,6 +96,8 @@ namespace DrariRio.Tests
 			Assert.Equal("=ok", ci.Execute(string.Format("Pipe.TransactResult OpenEventBuffers \"{0}\" \"{1}\"", name, slow)));
 			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult FastBuffer.Enable True"));
 			Assert.StartsWith("=error unknown command", (string)ci.Execute("Pipe.TransactResult Bogus.Line 1"));
+			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Native.StackWalkMode 1"));
+			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Native.TrackKernel32Heaps true"));
 			Thread.Sleep(300);
 			Assert.Equal(0u, Main.fastBuffer.GetTotalCount());
 			ci.Execute("Target.ResumeLaunchSuspended");
@@ -142,6 +147,34 @@ namespace DrariRio.Tests
 			Assert.True(calls["ProfiledTarget.Basket.Sum"] > calls["ProfiledTarget.Basket.Total"]);
 			Assert.Equal(calls["ProfiledTarget.Item..ctor"], calls["ProfiledTarget.Item"]);
 			Assert.Equal(calls["ProfiledTarget.Work.Fill"], calls["ProfiledTarget.Basket"]);
+
+			// Native blocks: each taken in its function, with the stack named as the stack trace
+			// view names it; each shopper's first receipt given back, three blocks left, which a heap
+			// walk finds and Dump block and Find pointers read.
+			var blockStacks = new List<string>();
+			var live = new Dictionary<uint, uint>();
+			foreach (var e in events)
+			{
+				if (e.Key.type == TraceEvent.HeapAlloc)
+				{
+					Assert.Equal(new uint[] { 0, 0 }, e.Value.Skip(2));
+					blockStacks.Add(ci.Exec("DbgSym.GetSymbolFromAddr", e.Value[0]) + " < " + ci.Exec("DbgSym.GetSymbolFromAddr", e.Value[1]));
+					live.Add(e.Key.data_1, e.Key.data_2);
+				}
+				else if (e.Key.type == TraceEvent.HeapFree)
+					Assert.True(live.Remove(e.Key.data_1));
+			}
+			Assert.Equal(4, blockStacks.Count(n => n == "ProfiledTarget.Basket.Receipt < ProfiledTarget.Work.Shop"));
+			Assert.Equal("ProfiledTarget.Work.Report < ProfiledTarget.Work.Run", blockStacks.Last());
+			Assert.Equal(new uint[] { 16, 16, 20 }, live.Values.OrderBy(v => v));
+			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Native.HeapWalk 0 1"));
+			Assert.Equal(live.Keys.OrderBy(a => a), ReadNew().Where(e => e.Key.type == TraceEvent.HeapInitAlloc).Select(e => e.Key.data_1).OrderBy(a => a));
+			uint receipt = live.Single(b => b.Value == 20).Key;
+			ci.Execute(string.Format("Pipe.Transact Debug.Dump 0x{0:x} 20", receipt));
+			Assert.Contains(string.Format("0x{0:x8}  32 00 00 00 28 00 00 00 1e 00 00 00 14 00 00 00  2...(...........", receipt), output.ToString());
+			ci.Execute(string.Format("Pipe.Transact Debug.FindPtrs 0x{0:x} 20 1 16", receipt));
+			Assert.Contains(string.Format("1 pointer(s) to 0x{0:x8}", receipt), output.ToString());
+			Assert.StartsWith("=error", (string)ci.Execute("Pipe.TransactResult Debug.Dump 0x1 4"));
 
 			// A snapshot: the two kept baskets are its roots and hold their items.
 			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Clr.SnapshotObjects"));

@@ -259,6 +259,45 @@ namespace DrariRio.Tests
 			((Form)reopened).Dispose();
 		}
 
+		/// <summary>
+		/// A HeapAlloc (heap, address, size) with the stack after it, four return addresses an entry.
+		/// </summary>
+		static CTraceEvent[] Block(uint address, uint size, params uint[] stack)
+		{
+			CTraceEvent[] e = Big(0, stack);
+			e[0] = new CTraceEvent { type = TraceEvent.HeapAlloc, cBlockXtra = e[0].cBlockXtra, runId = 1, data_0 = 0x10000, data_1 = address, data_2 = size };
+			return e;
+		}
+
+		[Fact]
+		public void CallExplorerCountsNativeBlocksByCallStackAndCheckpoint()
+		{
+			CallTreeViewer viewer = (CallTreeViewer)Create("CallExplorer");
+			CTraceEvent free = new CTraceEvent { type = TraceEvent.HeapFree, runId = 1, data_0 = 0x10000, data_1 = 0x1000 };
+			Feed(viewer, new[] { Ev(TraceEvent.FunctionEnter, 1, 0xA, 100), Ev(TraceEvent.FunctionEnter, 1, 0xB, 200) }
+				.Concat(Block(0x1000, 16, 0xB, 0xA)).Concat(new[] { Ev(TraceEvent.FunctionLeave, 1, 0xB, 300) }));
+			ci.Execute("Viewer.CallTree.InsertCheckpoint");
+			// After the checkpoint: a block taken in A with the same stack, and the first one given
+			// back, which is found under the checkpoint before.
+			Feed(viewer, Block(0x2000, 24, 0xB, 0xA).Concat(new[] { free, Ev(TraceEvent.FunctionLeave, 1, 0xA, 400) }));
+			string csv = Path.Combine(dir, "native.csv");
+			viewer.Export("CallTreeNativeMemory", csv, 0, true, true);
+			string[] lines = File.ReadAllLines(csv).Select(l => l.Trim()).ToArray();
+			// Cur blocks, cur bytes, alloc blocks, alloc bytes, free blocks, free bytes, function.
+			Has(lines, "Checkpoint 0,0,0,1,16,1,16,");
+			Has(lines, "Checkpoint 1,1,24,1,24,0,0,");
+			Has(lines, "0x00002000,1,24,1,24,0,0,Funca,Active,0,-,000001");
+			viewer.Export("CallTreeNativeStackTrace", csv, 0, true, true);
+			Assert.Equal("000001,1,24,2,40,1,16,0", File.ReadAllLines(csv)[1].Trim());
+			// Blocks net, gross under the calls that took them.
+			viewer.Export("CallTree", csv, 0, true, true);
+			lines = File.ReadAllLines(csv).Select(l => l.Trim()).ToArray();
+			Has(lines, "Funcb,1,");
+			Assert.EndsWith(",0,1,0,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funcb,")));
+			Assert.EndsWith(",1,1,0,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funca,")));
+			viewer.Dispose();
+		}
+
 		static DisplayNode Child(DisplayNode node, string text)
 		{
 			foreach (DisplayNode n in node)

@@ -32,6 +32,16 @@ public int	Uninit() {
 	return ret;
 }
 
+/// <summary>
+/// Names a return address of a native stack trace (CallExplorer's stack trace view) by the function
+/// the debug info lists under it: native functions by their address; the stand-in's stack walk
+/// gives its functions' ids.
+/// </summary>
+[DrariRio.Types.CommandInfo]
+public string	GetSymbolFromAddr(uint address) {
+	return DrariRio.Types.Main.debugInfo.GetFunctionName(address, false);
+}
+
 }//end class DummyDbgSym
 
 

@@ -2,7 +2,8 @@
 // in-process profiler core, the part the CLR would load into the profiled process (COR_PROFILER).
 // That core is not in this code and Mono can't host a CLR profiler, so this plain console program
 // plays both: it serves DrariRioPipeServer_<its pid>, answers the Profiling Controller's lines, and
-// records its own work (functions calling each other on more than one thread, objects it makes)
+// records its own work (functions calling each other on more than one thread, objects it makes,
+// native blocks it takes and gives back)
 // into DrariRio's fast buffer (the layout at DrariRio.Profiler.SharedBufferHeader) and slow buffer
 // (the symbol lines DebugInfoCommands.Refresh reads).
 //
@@ -168,10 +169,26 @@ static class Program
 				return int.Parse(arg);
 			case "TerminateProcess":
 				return int.Parse(arg);
+			case "Native.TrackKernel32Heaps":
+				Recorder.bTrackHeaps = bool.Parse(arg);
+				break;
+			case "Native.StackWalkMode":
+				Recorder.stackWalkMode = int.Parse(arg);
+				break;
+			case "Native.StackWalkDepth":
+				Recorder.stackWalkDepth = int.Parse(arg);
+				break;
+			case "Native.HeapWalk":
+				NativeHeap.Walk(ParseUInt(arg));
+				break;
 			case "Debug.Dump":
+				NativeHeap.Dump(ParseUInt(arg), ParseUInt(args[2]), output);
+				break;
 			case "Debug.FindPtrs":
+				NativeHeap.FindPtrs(ParseUInt(arg), ParseUInt(args[2]), output);
+				break;
 			case "DebugBreak":
-				throw new NotSupportedException(cmd + ": no native memory or debugger in this stand-in");
+				throw new NotSupportedException(cmd + ": no debugger in this stand-in");
 			default:
 				if (!(cmd.StartsWith("Sys.") || cmd.StartsWith("Native.") || cmd.StartsWith("Managed.") || cmd.StartsWith("Track.")
 					|| cmd == "SetDefaultHookSafety" || cmd == "LoadLibraryEx")) {

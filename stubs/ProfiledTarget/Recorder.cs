@@ -32,6 +32,13 @@ unsafe static class Recorder
 	public static long				thresholdTicks;
 	public static volatile string	triggerFunc;
 	static readonly HashSet<uint>	unhooked = new HashSet<uint>();
+	/// <summary>
+	/// Native.TrackKernel32Heaps (record the native blocks taken and given back),
+	/// Native.StackWalkMode (0: no stack with a block), Native.StackWalkDepth.
+	/// </summary>
+	public static volatile bool		bTrackHeaps;
+	public static volatile int		stackWalkMode;
+	public static volatile int		stackWalkDepth = 8;
 
 	// The buffers, under bufferLock.
 	static readonly object			bufferLock = new object();
@@ -130,7 +137,8 @@ unsafe static class Recorder
 
 	/// <summary>
 	/// Adds n entries as SharedBufferHeader says; a thread finding another one writing counts a
-	/// stallsThrd.
+	/// stallsThrd. Entries that would wrap round the ring's end go after nops up to it, as a reader
+	/// steps over an entry's cBlockXtra within one run of the ring.
 	/// </summary>
 	static bool	Put(CTraceEvent* p, uint n)
 	{
@@ -147,6 +155,13 @@ unsafe static class Recorder
 			}
 			uint total = pHeader->total;
 			uint capacity = pHeader->capacity;
+			uint room = capacity - total % capacity;
+			if (n > room && pHeader->mode != 1) {
+				for (uint i = 0; i < room; ++i) {
+					pEvents[(total + i) % capacity] = new CTraceEvent();
+				}
+				total += room;
+			}
 			if (total + n > capacity) {
 				if (pHeader->mode == 1) {
 					pHeader->stallsApp += n;
@@ -371,6 +386,45 @@ unsafe static class Recorder
 			if (pHeader != null) {
 				WriteLine("ProcessDetachBegin");
 				Put((byte)TraceEvent.ProcessDetach, (uint)Process.GetCurrentProcess().Id, Stopwatch.GetTimestamp());
+			}
+		}
+	}
+
+	/// <summary>
+	/// A native block taken (HeapAlloc; HeapInitAlloc for one a heap walk finds, recorded whether
+	/// heaps are tracked or not) or given back (HeapFree): data_0 the heap, data_1 the block's
+	/// address, data_2 its size. A HeapAlloc made while stackWalkMode asks for one carries the
+	/// thread's stack in cBlockXtra entries after it, four return addresses each, innermost first,
+	/// as CallTreeViewer reads them; here those are the function ids of the calls on the stack.
+	/// </summary>
+	public static void	HeapEvent(byte type, uint hHeap, uint address, uint size)
+	{
+		if (!IsRecording(bTrackHeaps || type == TraceEvent.HeapInitAlloc)) {
+			return;
+		}
+		ThreadState t = threadState ?? (threadState = new ThreadState());
+		List<uint> stack = new List<uint>();
+		for (int i = t.stack.Count - 1; type == TraceEvent.HeapAlloc && stackWalkMode > 0 && i >= 0 && stack.Count < stackWalkDepth; --i) {
+			stack.Add(t.stack[i].functionId);
+		}
+		CTraceEvent[] e = new CTraceEvent[1 + (stack.Count + 3) / 4];
+		e[0].type = type;
+		e[0].cBlockXtra = (byte)(e.Length - 1);
+		e[0].runId = (ushort)Thread.CurrentThread.ManagedThreadId;
+		e[0].data_0 = hHeap;
+		e[0].data_1 = address;
+		e[0].data_2 = size;
+		fixed (CTraceEvent* p = e) {
+			for (int i = 0; i < stack.Count; ++i) {
+				((uint*)(p + 1))[i] = stack[i];
+			}
+			lock (bufferLock) {
+				if (pHeader != null) {
+					if (type != TraceEvent.HeapInitAlloc) {
+						ThreadStart(t);
+					}
+					Put(p, (uint)e.Length);
+				}
 			}
 		}
 	}

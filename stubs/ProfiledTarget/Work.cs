@@ -2,17 +2,22 @@ namespace ProfiledTarget
 {
 	using System;
 	using System.Reflection;
+	using System.Runtime.InteropServices;
 	using System.Threading;
 
 /// <summary>
 /// The program's own work, what gets profiled: two shoppers, each on its own thread, fill a basket
 /// with items and add it up, round after round, 200 ms apart; each one's last basket is kept in a
 /// static field; then the main thread adds up the kept baskets. Every function tells the Recorder
-/// of its call, every constructor of its object.
+/// of its call, every constructor of its object. Each basket's receipt is a native block; a
+/// shopper gives back its last receipt when it gets the next, and the main thread takes one more
+/// block pointing to the last two; those three are never given back.
 /// </summary>
 static class Work
 {
 	public static Basket[]	kept = new Basket[2];
+	public static IntPtr[]	receipts = new IntPtr[2];
+	public static IntPtr	summary;
 
 	public static long	Run(int rounds)
 	{
@@ -38,6 +43,11 @@ static class Work
 				if (basket.Total() > 0) {
 					kept[shopper] = basket;
 				}
+				IntPtr receipt = basket.Receipt();
+				if (receipts[shopper] != IntPtr.Zero) {
+					NativeHeap.Free(receipts[shopper]);
+				}
+				receipts[shopper] = receipt;
 				Thread.Sleep(200);
 			}
 		}
@@ -61,6 +71,10 @@ static class Work
 			long total = 0;
 			foreach (Basket basket in kept) {
 				total += basket.Total();
+			}
+			summary = NativeHeap.Alloc(IntPtr.Size * receipts.Length);
+			for (int i = 0; i < receipts.Length; ++i) {
+				Marshal.WriteIntPtr(summary, IntPtr.Size * i, receipts[i]);
 			}
 			return total;
 		}
@@ -92,6 +106,21 @@ class Basket
 	{
 		using (Recorder.Enter(MethodBase.GetCurrentMethod())) {
 			return Sum(first);
+		}
+	}
+
+	/// <summary>
+	/// The prices, one int each, in a native block.
+	/// </summary>
+	public IntPtr	Receipt()
+	{
+		using (Recorder.Enter(MethodBase.GetCurrentMethod())) {
+			IntPtr receipt = NativeHeap.Alloc(4 * count);
+			int i = 0;
+			for (Item item = first; item != null; item = item.next) {
+				Marshal.WriteInt32(receipt, 4 * i++, item.price);
+			}
+			return receipt;
 		}
 	}
 

@@ -1,0 +1,125 @@
+namespace ProfiledTarget
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Runtime.InteropServices;
+	using System.Text;
+	using DrariRio.Types;
+
+/// <summary>
+/// The program's native memory: blocks from Marshal.AllocHGlobal, each one taken and given back
+/// told to the Recorder; and the profiler core's work on the live blocks (Native.HeapWalk,
+/// Debug.Dump, Debug.FindPtrs). A block goes by the low 32 bits of its address, as the event
+/// words carry it and DrariRio sends it back.
+/// </summary>
+static class NativeHeap
+{
+	/// <summary>
+	/// The one heap's handle in the events; the viewer takes a number under 256 for a class id.
+	/// </summary>
+	public const uint	handle = 0x10000;
+
+	class Block
+	{
+		public IntPtr	p;
+		public int		size;
+	}
+	static readonly Dictionary<uint, Block>	blocks = new Dictionary<uint, Block>();
+
+	public static IntPtr	Alloc(int size)
+	{
+		Block block = new Block();
+		block.p = Marshal.AllocHGlobal(size);
+		block.size = size;
+		lock (blocks) {
+			blocks[(uint)block.p.ToInt64()] = block;
+			Recorder.HeapEvent(TraceEvent.HeapAlloc, handle, (uint)block.p.ToInt64(), (uint)size);
+		}
+		return block.p;
+	}
+
+	public static void	Free(IntPtr p)
+	{
+		lock (blocks) {
+			blocks.Remove((uint)p.ToInt64());
+			Recorder.HeapEvent(TraceEvent.HeapFree, handle, (uint)p.ToInt64(), 0);
+		}
+		Marshal.FreeHGlobal(p);
+	}
+
+	/// <summary>
+	/// Native.HeapWalk &lt;heap, 0 for every heap&gt; (the Profiling Controller adds 1): each
+	/// live block as HeapInitAlloc, so that the blocks taken before tracking began are known.
+	/// </summary>
+	public static void	Walk(uint hHeap)
+	{
+		if (hHeap != 0 && hHeap != handle) {
+			return;
+		}
+		lock (blocks) {
+			foreach (KeyValuePair<uint, Block> b in blocks) {
+				Recorder.HeapEvent(TraceEvent.HeapInitAlloc, handle, b.Key, (uint)b.Value.size);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Debug.Dump &lt;address&gt; &lt;size&gt;: the bytes from address on, within its live block,
+	/// 16 to a line: address, hex, characters.
+	/// </summary>
+	public static void	Dump(uint address, uint size, List<string> output)
+	{
+		lock (blocks) {
+			uint offset;
+			Block block = Find(address, out offset);
+			byte[] bytes = new byte[Math.Min(size, (uint)block.size - offset)];
+			Marshal.Copy(new IntPtr(block.p.ToInt64() + offset), bytes, 0, bytes.Length);
+			for (int i = 0; i < bytes.Length; i += 16) {
+				StringBuilder hex = new StringBuilder();
+				StringBuilder text = new StringBuilder();
+				for (int j = i; j < i + 16 && j < bytes.Length; ++j) {
+					hex.AppendFormat("{0:x2} ", bytes[j]);
+					text.Append((bytes[j] >= 32 && bytes[j] < 127) ? (char)bytes[j] : '.');
+				}
+				output.Add(string.Format("0x{0:x8}  {1,-48} {2}", address + i, hex, text));
+			}
+		}
+	}
+
+	/// <summary>
+	/// Debug.FindPtrs &lt;address&gt; &lt;size&gt; (the viewer adds 1 16, not read here): every
+	/// pointer-sized word of a live block that points into address .. address + size, then their
+	/// count.
+	/// </summary>
+	public static void	FindPtrs(uint address, uint size, List<string> output)
+	{
+		lock (blocks) {
+			uint offset;
+			long low = Find(address, out offset).p.ToInt64() + offset;
+			int cFound = 0;
+			foreach (KeyValuePair<uint, Block> b in blocks) {
+				for (int i = 0; i + IntPtr.Size <= b.Value.size; i += IntPtr.Size) {
+					long value = Marshal.ReadIntPtr(b.Value.p, i).ToInt64();
+					if (value >= low && value < low + size) {
+						output.Add(string.Format("0x{0:x8} (block 0x{1:x8} + {2}) points to 0x{3:x8}", b.Key + (uint)i, b.Key, i, (uint)value));
+						++cFound;
+					}
+				}
+			}
+			output.Add(string.Format("{0} pointer(s) to 0x{1:x8}", cFound, address));
+		}
+	}
+
+	static Block	Find(uint address, out uint offset)
+	{
+		foreach (KeyValuePair<uint, Block> b in blocks) {
+			offset = address - b.Key;
+			if (offset < (uint)b.Value.size) {
+				return b.Value;
+			}
+		}
+		throw new ArgumentException(string.Format("0x{0:x8} is in no live block", address));
+	}
+}
+
+}
