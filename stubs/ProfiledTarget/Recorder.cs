@@ -404,8 +404,10 @@ unsafe static class Recorder
 		}
 		ThreadState t = threadState ?? (threadState = new ThreadState());
 		List<uint> stack = new List<uint>();
-		for (int i = t.stack.Count - 1; type == TraceEvent.HeapAlloc && stackWalkMode > 0 && i >= 0 && stack.Count < stackWalkDepth; --i) {
-			stack.Add(t.stack[i].functionId);
+		if (type == TraceEvent.HeapAlloc && stackWalkMode > 0) {
+			for (int i = t.stack.Count - 1; i >= 0 && stack.Count < stackWalkDepth; --i) {
+				stack.Add(t.stack[i].functionId);
+			}
 		}
 		CTraceEvent[] e = new CTraceEvent[1 + (stack.Count + 3) / 4];
 		e[0].type = type;
