@@ -28,7 +28,7 @@ namespace DrariRio.Tests
 		List<string> sent = new List<string>();
 
 		[CommandInfo("Pipe")]
-		class PipeRecorder
+		internal class PipeRecorder
 		{
 			public List<string> sent;
 			public void Transact(string line) { sent.Add(line); }

@@ -150,8 +150,10 @@ namespace DrariRio.Tests
 
 			// Native blocks: each taken in its function, with the stack named as the stack trace
 			// view names it; each shopper's first receipt given back, three blocks left, which a heap
-			// walk finds and Dump block and Find pointers read.
+			// walk finds and Dump block and Find pointers read; one more, lost by Report, which a
+			// leak search finds.
 			var blockStacks = new List<string>();
+			var taken = new List<uint>();
 			var live = new Dictionary<uint, uint>();
 			foreach (var e in events)
 			{
@@ -160,15 +162,21 @@ namespace DrariRio.Tests
 					Assert.Equal(new uint[] { 0, 0 }, e.Value.Skip(2));
 					blockStacks.Add(ci.Exec("DbgSym.GetSymbolFromAddr", e.Value[0]) + " < " + ci.Exec("DbgSym.GetSymbolFromAddr", e.Value[1]));
 					live.Add(e.Key.data_1, e.Key.data_2);
+					taken.Add(e.Key.data_1);
 				}
 				else if (e.Key.type == TraceEvent.HeapFree)
 					Assert.True(live.Remove(e.Key.data_1));
 			}
 			Assert.Equal(4, blockStacks.Count(n => n == "ProfiledTarget.Basket.Receipt < ProfiledTarget.Work.Shop"));
 			Assert.Equal("ProfiledTarget.Work.Report < ProfiledTarget.Work.Run", blockStacks.Last());
-			Assert.Equal(new uint[] { 16, 16, 20 }, live.Values.OrderBy(v => v));
+			Assert.Equal(new uint[] { 16, 16, 16, 20 }, live.Values.OrderBy(v => v));
 			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Native.HeapWalk 0 1"));
 			Assert.Equal(live.Keys.OrderBy(a => a), ReadNew().Where(e => e.Key.type == TraceEvent.HeapInitAlloc).Select(e => e.Key.data_1).OrderBy(a => a));
+			Assert.Equal("=ok", ci.Execute("Pipe.TransactResult Native.HeapLeaks 0"));
+			var leaks = ReadNew().Select(e => e.Key).ToList();
+			Assert.Equal(new[] { TraceEvent.HeapLeaksBegin, TraceEvent.HeapLeaksBegin, TraceEvent.HeapLeak, TraceEvent.HeapLeaksEnd }, leaks.Select(e => (int)e.type));
+			Assert.Equal(new uint[] { 0, 0x10000, 0x10000, 0 }, leaks.Select(e => e.data_0));
+			Assert.Equal(taken[taken.Count - 2], leaks[2].data_1);
 			uint receipt = live.Single(b => b.Value == 20).Key;
 			ci.Execute(string.Format("Pipe.Transact Debug.Dump 0x{0:x} 20", receipt));
 			Assert.Contains(string.Format("0x{0:x8}  32 00 00 00 28 00 00 00 1e 00 00 00 14 00 00 00  2...(...........", receipt), output.ToString());

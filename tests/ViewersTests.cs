@@ -280,21 +280,33 @@ namespace DrariRio.Tests
 			// After the checkpoint: a block taken in A with the same stack, and the first one given
 			// back, which is found under the checkpoint before.
 			Feed(viewer, Block(0x2000, 24, 0xB, 0xA).Concat(new[] { free, Ev(TraceEvent.FunctionLeave, 1, 0xA, 400) }));
+			// Leaks, then the search button: the line goes to the profiled program, whose events
+			// (done twice here) mark the block leaked once.
+			var sent = new List<string>();
+			ci.AddCommandObject(new ControllerTests.PipeRecorder { sent = sent });
+			viewer.myToolStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Leaks").PerformClick();
+			((Button)viewer.OwnedForms.OfType<LeaksForm>().Single().Controls[0]).PerformClick();
+			Assert.Equal(new[] { "Native.HeapLeaks 0" }, sent);
+			CTraceEvent[] search = { Ev(TraceEvent.HeapLeaksBegin, 0, 0, 0), Ev(TraceEvent.HeapLeaksBegin, 0, 0x10000, 0),
+				new CTraceEvent { type = TraceEvent.HeapLeak, data_0 = 0x10000, data_1 = 0x2000 }, Ev(TraceEvent.HeapLeaksEnd, 0, 0, 0) };
+			Feed(viewer, search.Concat(search));
 			string csv = Path.Combine(dir, "native.csv");
 			viewer.Export("CallTreeNativeMemory", csv, 0, true, true);
 			string[] lines = File.ReadAllLines(csv).Select(l => l.Trim()).ToArray();
 			// Cur blocks, cur bytes, alloc blocks, alloc bytes, free blocks, free bytes, function.
-			Has(lines, "Checkpoint 0,0,0,1,16,1,16,");
-			Has(lines, "Checkpoint 1,1,24,1,24,0,0,");
-			Has(lines, "0x00002000,1,24,1,24,0,0,Funca,Active,0,-,000001");
+			// Then status and leaks.
+			Has(lines, "Checkpoint 0,0,0,1,16,1,16,,,,0");
+			Has(lines, "Checkpoint 1,1,24,1,24,0,0,,,,1");
+			Has(lines, "Heap:0x00010000,1,24,1,24,0,0,,,,1");
+			Has(lines, "0x00002000,1,24,1,24,0,0,Funca,Active,0,Leaked!,000001");
 			viewer.Export("CallTreeNativeStackTrace", csv, 0, true, true);
-			Assert.Equal("000001,1,24,2,40,1,16,0", File.ReadAllLines(csv)[1].Trim());
-			// Blocks net, gross under the calls that took them.
+			Assert.Equal("000001,1,24,2,40,1,16,1", File.ReadAllLines(csv)[1].Trim());
+			// Blocks net, gross, leaked under the calls that took them.
 			viewer.Export("CallTree", csv, 0, true, true);
 			lines = File.ReadAllLines(csv).Select(l => l.Trim()).ToArray();
 			Has(lines, "Funcb,1,");
 			Assert.EndsWith(",0,1,0,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funcb,")));
-			Assert.EndsWith(",1,1,0,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funca,")));
+			Assert.EndsWith(",1,1,1,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funca,")));
 			viewer.Dispose();
 		}
 

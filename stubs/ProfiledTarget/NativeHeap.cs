@@ -2,6 +2,7 @@ namespace ProfiledTarget
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Reflection;
 	using System.Runtime.InteropServices;
 	using System.Text;
 	using DrariRio.Types;
@@ -9,8 +10,8 @@ namespace ProfiledTarget
 /// <summary>
 /// The program's native memory: blocks from Marshal.AllocHGlobal, each one taken and given back
 /// told to the Recorder; and the profiler core's work on the live blocks (Native.HeapWalk,
-/// Debug.Dump, Debug.FindPtrs). A block goes by the low 32 bits of its address, as the event
-/// words carry it and DrariRio sends it back.
+/// Native.HeapLeaks, Debug.Dump, Debug.FindPtrs). A block goes by the low 32 bits of its address,
+/// as the event words carry it and DrariRio sends it back.
 /// </summary>
 static class NativeHeap
 {
@@ -60,6 +61,53 @@ static class NativeHeap
 			foreach (KeyValuePair<uint, Block> b in blocks) {
 				Recorder.HeapEvent(TraceEvent.HeapInitAlloc, handle, b.Key, (uint)b.Value.size);
 			}
+		}
+	}
+
+	/// <summary>
+	/// Native.HeapLeaks &lt;heap, 0 for every heap&gt;: a block is leaked when no pointer-sized
+	/// word points into it, neither in the program's own data (its static IntPtr fields, standing
+	/// for the data the core would scan) nor in any other live block. Records HeapLeaksBegin for
+	/// heap 0 and for the heap, HeapLeak (heap, address) for each leaked block, then HeapLeaksEnd;
+	/// replies with their count.
+	/// </summary>
+	public static void	Leaks(uint hHeap, List<string> output)
+	{
+		if (hHeap != 0 && hHeap != handle) {
+			return;
+		}
+		List<long> words = new List<long>();
+		foreach (Type type in typeof(NativeHeap).Assembly.GetTypes()) {
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+				if (field.FieldType == typeof(IntPtr)) {
+					words.Add(((IntPtr)field.GetValue(null)).ToInt64());
+				}else if (field.FieldType == typeof(IntPtr[])) {
+					foreach (IntPtr p in (IntPtr[])field.GetValue(null)) {
+						words.Add(p.ToInt64());
+					}
+				}
+			}
+		}
+		lock (blocks) {
+			Recorder.HeapEvent(TraceEvent.HeapLeaksBegin, 0, 0, 0);
+			Recorder.HeapEvent(TraceEvent.HeapLeaksBegin, handle, 0, 0);
+			int cLeaks = 0;
+			foreach (KeyValuePair<uint, Block> b in blocks) {
+				long low = b.Value.p.ToInt64();
+				bool bFound = words.Exists(delegate(long w) { return w >= low && w < low + b.Value.size; });
+				foreach (Block other in blocks.Values) {
+					for (int i = 0; !bFound && other != b.Value && i + IntPtr.Size <= other.size; i += IntPtr.Size) {
+						long value = Marshal.ReadIntPtr(other.p, i).ToInt64();
+						bFound = value >= low && value < low + b.Value.size;
+					}
+				}
+				if (!bFound) {
+					Recorder.HeapEvent(TraceEvent.HeapLeak, handle, b.Key, 0);
+					++cLeaks;
+				}
+			}
+			Recorder.HeapEvent(TraceEvent.HeapLeaksEnd, 0, 0, 0);
+			output.Add(string.Format("{0} leaked block(s)", cLeaks));
 		}
 	}
 

@@ -181,6 +181,9 @@ static class Program
 			case "Native.HeapWalk":
 				NativeHeap.Walk(ParseUInt(arg));
 				break;
+			case "Native.HeapLeaks":
+				NativeHeap.Leaks(ParseUInt(arg), output);
+				break;
 			case "Debug.Dump":
 				NativeHeap.Dump(ParseUInt(arg), ParseUInt(args[2]), output);
 				break;

@@ -391,15 +391,17 @@ unsafe static class Recorder
 	}
 
 	/// <summary>
-	/// A native block taken (HeapAlloc; HeapInitAlloc for one a heap walk finds, recorded whether
-	/// heaps are tracked or not) or given back (HeapFree): data_0 the heap, data_1 the block's
-	/// address, data_2 its size. A HeapAlloc made while stackWalkMode asks for one carries the
+	/// A native block taken (HeapAlloc) or given back (HeapFree): data_0 the heap, data_1 the
+	/// block's address, data_2 its size. What a heap walk or leak search finds (HeapInitAlloc,
+	/// HeapLeaksBegin, HeapLeak, HeapLeaksEnd) goes the same way, recorded whether heaps are tracked
+	/// or not. A HeapAlloc made while stackWalkMode asks for one carries the
 	/// thread's stack in cBlockXtra entries after it, four return addresses each, innermost first,
 	/// as CallTreeViewer reads them; here those are the function ids of the calls on the stack.
 	/// </summary>
 	public static void	HeapEvent(byte type, uint hHeap, uint address, uint size)
 	{
-		if (!IsRecording(bTrackHeaps || type == TraceEvent.HeapInitAlloc)) {
+		bool bAsked = type != TraceEvent.HeapAlloc && type != TraceEvent.HeapFree;
+		if (!IsRecording(bTrackHeaps || bAsked)) {
 			return;
 		}
 		ThreadState t = threadState ?? (threadState = new ThreadState());
@@ -422,7 +424,7 @@ unsafe static class Recorder
 			}
 			lock (bufferLock) {
 				if (pHeader != null) {
-					if (type != TraceEvent.HeapInitAlloc) {
+					if (!bAsked) {
 						ThreadStart(t);
 					}
 					Put(p, (uint)e.Length);

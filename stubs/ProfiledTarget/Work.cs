@@ -11,7 +11,8 @@ namespace ProfiledTarget
 /// static field; then the main thread adds up the kept baskets. Every function tells the Recorder
 /// of its call, every constructor of its object. Each basket's receipt is a native block; a
 /// shopper gives back its last receipt when it gets the next, and the main thread takes one more
-/// block pointing to the last two; those three are never given back.
+/// block pointing to the last two; those three are never given back. The main thread also adds
+/// up the baskets in a block that it drops without giving it back, the one leaked block.
 /// </summary>
 static class Work
 {
@@ -69,9 +70,12 @@ static class Work
 	{
 		using (Recorder.Enter(MethodBase.GetCurrentMethod())) {
 			long total = 0;
-			foreach (Basket basket in kept) {
-				total += basket.Total();
+			IntPtr totals = NativeHeap.Alloc(8 * kept.Length);
+			for (int i = 0; i < kept.Length; ++i) {
+				Marshal.WriteInt64(totals, 8 * i, kept[i].Total());
+				total += Marshal.ReadInt64(totals, 8 * i);
 			}
+			// totals is never given back and its last pointer goes with this call: a leak.
 			summary = NativeHeap.Alloc(IntPtr.Size * receipts.Length);
 			for (int i = 0; i < receipts.Length; ++i) {
 				Marshal.WriteIntPtr(summary, IntPtr.Size * i, receipts[i]);
