@@ -2,7 +2,6 @@ namespace ProfiledTarget
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Reflection;
 	using System.Runtime.InteropServices;
 	using System.Text;
 	using DrariRio.Types;
@@ -77,14 +76,12 @@ static class NativeHeap
 			return;
 		}
 		List<long> words = new List<long>();
-		foreach (Type type in typeof(NativeHeap).Assembly.GetTypes()) {
-			foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-				if (field.FieldType == typeof(IntPtr)) {
-					words.Add(((IntPtr)field.GetValue(null)).ToInt64());
-				}else if (field.FieldType == typeof(IntPtr[])) {
-					foreach (IntPtr p in (IntPtr[])field.GetValue(null)) {
-						words.Add(p.ToInt64());
-					}
+		foreach (object value in Recorder.StaticFieldValues()) {
+			if (value is IntPtr) {
+				words.Add(((IntPtr)value).ToInt64());
+			}else if (value is IntPtr[]) {
+				foreach (IntPtr p in (IntPtr[])value) {
+					words.Add(p.ToInt64());
 				}
 			}
 		}
@@ -95,11 +92,8 @@ static class NativeHeap
 			foreach (KeyValuePair<uint, Block> b in blocks) {
 				long low = b.Value.p.ToInt64();
 				bool bFound = words.Exists(delegate(long w) { return w >= low && w < low + b.Value.size; });
-				foreach (Block other in blocks.Values) {
-					for (int i = 0; !bFound && other != b.Value && i + IntPtr.Size <= other.size; i += IntPtr.Size) {
-						long value = Marshal.ReadIntPtr(other.p, i).ToInt64();
-						bFound = value >= low && value < low + b.Value.size;
-					}
+				foreach (KeyValuePair<uint, int> word in PointersInto(low, (uint)b.Value.size)) {
+					bFound |= word.Key != b.Key;
 				}
 				if (!bFound) {
 					Recorder.HeapEvent(TraceEvent.HeapLeak, handle, b.Key, 0);
@@ -145,16 +139,28 @@ static class NativeHeap
 			uint offset;
 			long low = Find(address, out offset).p.ToInt64() + offset;
 			int cFound = 0;
-			foreach (KeyValuePair<uint, Block> b in blocks) {
-				for (int i = 0; i + IntPtr.Size <= b.Value.size; i += IntPtr.Size) {
-					long value = Marshal.ReadIntPtr(b.Value.p, i).ToInt64();
-					if (value >= low && value < low + size) {
-						output.Add(string.Format("0x{0:x8} (block 0x{1:x8} + {2}) points to 0x{3:x8}", b.Key + (uint)i, b.Key, i, (uint)value));
-						++cFound;
-					}
-				}
+			foreach (KeyValuePair<uint, int> word in PointersInto(low, size)) {
+				long value = Marshal.ReadIntPtr(blocks[word.Key].p, word.Value).ToInt64();
+				output.Add(string.Format("0x{0:x8} (block 0x{1:x8} + {2}) points to 0x{3:x8}", word.Key + (uint)word.Value, word.Key, word.Value, (uint)value));
+				++cFound;
 			}
 			output.Add(string.Format("{0} pointer(s) to 0x{1:x8}", cFound, address));
+		}
+	}
+
+	/// <summary>
+	/// Every pointer-sized word of a live block that points into low .. low + size: its block
+	/// and offset. Called under the blocks lock.
+	/// </summary>
+	static IEnumerable<KeyValuePair<uint, int>>	PointersInto(long low, uint size)
+	{
+		foreach (KeyValuePair<uint, Block> b in blocks) {
+			for (int i = 0; i + IntPtr.Size <= b.Value.size; i += IntPtr.Size) {
+				long value = Marshal.ReadIntPtr(b.Value.p, i).ToInt64();
+				if (value >= low && value < low + size) {
+					yield return new KeyValuePair<uint, int>(b.Key, i);
+				}
+			}
 		}
 	}
 

@@ -483,18 +483,28 @@ unsafe static class Recorder
 		}
 		List<uint> roots = new List<uint>();
 		roots.Add(0);
-		foreach (Type type in typeof(Recorder).Assembly.GetTypes()) {
-			if (!type.ContainsGenericParameters) {
-				foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-					if (!field.IsLiteral) {
-						AddIds(roots, field.GetValue(null));
-					}
-				}
-			}
+		foreach (object value in StaticFieldValues()) {
+			AddIds(roots, value);
 		}
 		roots[0] = (uint)roots.Count - 1;
 		PutBig((byte)TraceEvent.RootReferences, roots);
 		return string.Format("snapshot {0}: {1} objects, {2} roots", number, live.Count, roots[0]);
+	}
+
+	/// <summary>
+	/// What this program's static fields hold, the data a snapshot or leak search starts from.
+	/// </summary>
+	public static IEnumerable<object>	StaticFieldValues()
+	{
+		foreach (Type type in typeof(Recorder).Assembly.GetTypes()) {
+			if (!type.ContainsGenericParameters) {
+				foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+					if (!field.IsLiteral) {
+						yield return field.GetValue(null);
+					}
+				}
+			}
+		}
 	}
 
 	static uint	IdOf(object o)
