@@ -61,15 +61,37 @@ namespace DrariRio.Tests
 		[Fact]
 		public void StringReaderWordsAndNumbers()
 		{
-			MyStringReader r = new MyStringReader("\"two words\"next,rest -42;0x1F,07 x");
+			MyStringReader r = new MyStringReader("\"two words\"next,rest -42;0x1F,-0x10,07 x");
 			Assert.Equal("two words", r.GetWord());
 			Assert.Equal("next", r.GetWord(','));
 			Assert.Equal("rest", r.GetWord());
 			Assert.Equal(-42, r.ReadInt());
 			Assert.Equal(31, r.ReadInt());
+			Assert.Equal(-16, r.ReadInt());
 			Assert.Equal(7, r.ReadInt());
 			Assert.Equal(Int32.MinValue, r.ReadInt());
 			Assert.Equal("", r.GetWord());
+		}
+
+		[Fact]
+		public void DisplayNodesKeepTheirParentsAndExportEveryColumn()
+		{
+			// A child added last knows its parent, as one added first does, and the parent is redrawn.
+			TextDisplayNode root = new TextDisplayNode("root"), last = new TextDisplayNode("last");
+			root.AddChild(new TextDisplayNode("first"));
+			root.bDirty = false;
+			root.AddLastChild(last);
+			Assert.Same(root, last.GetParent());
+			Assert.Equal(1, last.GetDepth());
+			Assert.True(root.bDirty);
+
+			// A text node's column past its texts goes out as an empty cell.
+			MemoryStream stream = new MemoryStream();
+			StreamWriter sw = new StreamWriter(stream);
+			new TextNode("a", "b,c").ExportCsv(new CsvWriter(sw, ","), true, new bool[] { true, true, true },
+				new string[] { "x", "y", "z" }, null, DisplayNode.ExportType.csv);
+			sw.Flush();
+			Assert.Equal("a,\"b,c\",\r\n".Replace("\r\n", sw.NewLine), System.Text.Encoding.UTF8.GetString(stream.ToArray()));
 		}
 
 		[Fact]

@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Soap;
 using System.Text;
 using System.Windows.Forms;
 using DrariRio.Commander;
@@ -171,6 +172,26 @@ namespace DrariRio.Tests
 			ic.Execute("CurDir.Pop");
 			Assert.Equal(root, Directory.GetCurrentDirectory());
 			Assert.NotEqual("", errors.ToString());
+		}
+
+		[Serializable]
+		class Made : ISerializable
+		{
+			public static int count;
+			public Made() { }
+			Made(SerializationInfo info, StreamingContext context) { count++; }
+			public void GetObjectData(SerializationInfo info, StreamingContext context) { }
+		}
+
+		[Fact]
+		public void UserPreferencesAreReadOnlyAsTheirOwnTypes()
+		{
+			// A file in the folder of another type is not read back: no object of it is made.
+			using (Stream stream = File.Create("userpref.xml"))
+				new SoapFormatter().Serialize(stream, new Made());
+			Globals.Open();
+			Assert.Equal(0, Made.count);
+			Assert.False(Globals.bFileRead);
 		}
 
 		[Fact]

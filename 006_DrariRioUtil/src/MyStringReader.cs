@@ -107,7 +107,7 @@ namespace DrariRio.Util
 					ch = Read();
 					if (ch == 'x' || ch == 'X')
 					{
-						return ReadHex();
+						return bNegative ? -ReadHex() : ReadHex();
 					}
 				}
 

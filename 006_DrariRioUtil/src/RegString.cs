@@ -22,9 +22,10 @@ namespace DrariRio.Util
 		/// </summary>
 		private void readFromRegistry()
 		{
+			RegistryKey regKey = null;
 			try
 			{
-				RegistryKey regKey = Globals.GetAppRegistryKey();
+				regKey = Globals.GetAppRegistryKey();
 
 				// Now read value, create key if no entry exists
 				_curValue = _defaultValue;
@@ -40,11 +41,15 @@ namespace DrariRio.Util
 				{
 					_curValue = (string) oVal;
 				}
-				regKey.Close();
 			}
 			catch (Exception)
 			{
 				_curValue = _defaultValue;
+			}
+			finally
+			{
+				if (regKey != null)
+					regKey.Close();
 			}
 		}
 

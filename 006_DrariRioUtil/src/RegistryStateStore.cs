@@ -96,9 +96,10 @@ namespace DrariRio.Util
 		/// </summary>
 		private void readFromRegistry()
 		{
+			RegistryKey regKey = null;
 			try
 			{
-				RegistryKey regKey = Globals.GetAppRegistryKey();
+				regKey = Globals.GetAppRegistryKey();
 
 				_curValue = _defaultValue;
 
@@ -113,11 +114,15 @@ namespace DrariRio.Util
 				{
 					_curValue = (int) oVal;
 				}
-				regKey.Close();
 			}
 			catch (Exception)
 			{
 				_curValue = _defaultValue;
+			}
+			finally
+			{
+				if (regKey != null)
+					regKey.Close();
 			}
 		}
 

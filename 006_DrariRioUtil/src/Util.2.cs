@@ -205,7 +205,7 @@ namespace DrariRio.Util
 				{
 					try
 					{
-						return GetColumnText(col, context);
+						return GetColumnText(col, context) ?? "";
 					}
 					catch (Exception e)
 					{
@@ -504,6 +504,7 @@ namespace DrariRio.Util
 
 			public virtual void AddLastChild(DisplayNodeX newChild)
 				{
+					newChild.Parent = this;
 					DisplayNodeX c = FirstChild;
 					if (c == null)
 						FirstChild = newChild;
@@ -513,6 +514,7 @@ namespace DrariRio.Util
 							c = c.Next;
 						c.Next = newChild;
 					}
+					bDirty = true;
 				}
 
 			public virtual void RemoveChild(DisplayNodeX target)
@@ -665,7 +667,7 @@ namespace DrariRio.Util
 			{
 				DisplayNode node1 = (DisplayNode) x;
 				DisplayNode node2 = (DisplayNode) y;
-				return node1.GetColumnText(col, context).CompareTo(node2.GetColumnText(col, context));
+				return string.Compare(node1.GetColumnText(col, context), node2.GetColumnText(col, context), !bCaseSensitive);
 			}
 	}
 	

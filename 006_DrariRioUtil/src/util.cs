@@ -471,6 +471,10 @@ namespace DrariRio.Util
                 // UpdateStyles so that a change takes effect.
                 if (!this._hideSelection) 
                     cp.Style |= Win32.LVS_SHOWSELALWAYS;
+                if (_borderStyle == BorderStyle.Fixed3D)
+                    cp.ExStyle |= Win32.WS_EX_CLIENTEDGE;
+                else if (_borderStyle == BorderStyle.FixedSingle)
+                    cp.Style |= Win32.WS_BORDER;
                 return cp;
             }
         }
@@ -758,6 +762,7 @@ namespace DrariRio.Util
             switch (m.Msg)
             {
             case Win32.WM_PAINT:
+                UndeferItemCount();
                 break;
             // Hover messages are swallowed and never reach the native control.
             case Win32.WM_MOUSEHOVER:
