@@ -174,8 +174,9 @@ namespace DrariRio.Tests
 			Assert.NotEqual("", errors.ToString());
 		}
 
+		// A type of no file of the program's: counts the objects of it that a formatter makes.
 		[Serializable]
-		class Made : ISerializable
+		internal class Made : ISerializable
 		{
 			public static int count;
 			public Made() { }

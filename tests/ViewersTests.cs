@@ -251,6 +251,11 @@ namespace DrariRio.Tests
 				symbols.SlowBuffer_Detach();
 			}
 			ITraceViewer reopened = Create("CallExplorer");
+			// A file of another type is refused: no object of it is made.
+			using (Stream s = File.Create(file + ".other"))
+				new BinaryFormatter().Serialize(s, new ControllerTests.Made());
+			reopened.OpenSelf(file + ".other");
+			Assert.Equal(0, ControllerTests.Made.count);
 			reopened.OpenSelf(file);
 			((CallTreeViewer)viewer).Export("CallTree", file + "1.csv", 0, true, true);
 			((CallTreeViewer)reopened).Export("CallTree", file + "2.csv", 0, true, true);
@@ -307,7 +312,27 @@ namespace DrariRio.Tests
 			Has(lines, "Funcb,1,");
 			Assert.EndsWith(",0,1,0,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funcb,")));
 			Assert.EndsWith(",1,1,1,0,0,0,0,target.cs", lines.First(l => l.StartsWith("Funca,")));
+
+			// A shown block given back, then a null pointer given back on its heap: one block freed.
+			FastTreeView heaps = All(viewer).OfType<FastTreeView>().Single(v => v.viewName == "CallTreeNativeMemory");
+			for (int i = heaps.displayList.Count - 1; i >= 0; i--)
+				heaps.displayList[i].ExpandAll(heaps);
+			Feed(viewer, new[] { new CTraceEvent { type = TraceEvent.HeapFree, runId = 1, data_0 = 0x10000, data_1 = 0x2000 },
+				new CTraceEvent { type = TraceEvent.HeapFree, runId = 1, data_0 = 0x10000, data_1 = 0 } });
+			viewer.Export("CallTreeNativeMemory", csv, 0, true, true);
+			Has(File.ReadAllLines(csv).Select(l => l.Trim()).ToArray(), "Checkpoint 1,0,0,1,24,1,24,");
+
+			// Cleared, the same stack is counted afresh.
+			viewer.Clear();
+			Feed(viewer, Block(0x3000, 8, 0xB, 0xA));
+			viewer.Export("CallTreeNativeStackTrace", csv, 0, true, true);
+			Assert.Equal("000001,1,8,1,8,0,0,0", File.ReadAllLines(csv)[1].Trim());
 			viewer.Dispose();
+		}
+
+		static IEnumerable<Control> All(Control control)
+		{
+			return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 		}
 
 		static DisplayNode Child(DisplayNode node, string text)
@@ -366,6 +391,12 @@ namespace DrariRio.Tests
 			Assert.Equal(1, snap.GetValue(1));
 			Assert.Equal(-3, snap.GetValue(2));     // ± objects
 			Assert.Equal(-2, snap.GetValue(4));     // ± types
+
+			// A file of another type is refused: no object of it is made.
+			using (Stream s = File.Create(file + ".other"))
+				new BinaryFormatter().Serialize(s, new ControllerTests.Made());
+			reopened.OpenSelf(file + ".other");
+			Assert.Equal(0, ControllerTests.Made.count);
 			((Form)viewer).Dispose();
 			((Form)reopened).Dispose();
 		}
@@ -376,7 +407,7 @@ namespace DrariRio.Tests
 			IntegerHashtable table = new IntegerHashtable();
 			for (uint i = 0; i < 500; i++)
 				table[i * 7] = i;
-			table[14] = "second";
+			table.Add(14, "second");
 			Assert.Equal(501u, table.Count);
 			Assert.Equal(2u, table[14]);              // lookups find the earliest
 			Assert.Equal("second", table.RemoveR(14)); // RemoveR takes the latest
@@ -385,6 +416,10 @@ namespace DrariRio.Tests
 			object v;
 			Assert.True(table.TryGetValue(499 * 7, out v));
 			Assert.Equal(499u, v);
+			// Set through the indexer, a key's value is replaced.
+			table[7] = "one";
+			Assert.Equal("one", table[7]);
+			Assert.Equal(499u, table.Count);
 			Assert.Equal(499, table.Values.Cast<object>().Count());
 			Assert.IsType<ArrayList>(new IntegerHashtable(typeof(ArrayList))[3]);
 		}

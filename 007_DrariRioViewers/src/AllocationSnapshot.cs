@@ -667,10 +667,11 @@ namespace DrariRio.Viewers {
 
     [CommandInfo]
     public void SaveSelf (string filename) {
-      Stream stream = File.Create (filename);
-      BinaryFormatter bf = new BinaryFormatter();
-      bf.Serialize (stream, curSnapshot);
-      stream.Close();
+      using (Stream stream = File.Create (filename)) {
+        BinaryFormatter bf = new BinaryFormatter();
+        bf.Serialize (stream, curSnapshot);
+        stream.Close();
+      }
     }
 
     [CommandInfo]
@@ -678,14 +679,16 @@ namespace DrariRio.Viewers {
       Stream stream = null;
       try {
         BinaryFormatter bf = new BinaryFormatter();
+        bf.Binder = new SavedTypesBinder (typeof (AllocationSnapshot).Assembly, typeof (DisplayNode).Assembly, typeof (ClassInfo).Assembly);
         stream = File.OpenRead (filename);
         curSnapshot = (Snapshot)bf.Deserialize (stream);
         Text = "Call tree: " + filename;
+        if (curSnapshot != null)
+          mainView.AddTop (curSnapshot);
       } catch (Exception e) {
         Trace.WriteLine (e);
+        commander.WriteErrorLine ("Failure in reading file: " + e.Message);
       }
-      if (curSnapshot != null)
-        mainView.AddTop (curSnapshot);
       if (stream != null)
         stream.Close();
     }

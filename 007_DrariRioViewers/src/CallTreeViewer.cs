@@ -510,7 +510,7 @@ namespace DrariRio.Viewers
 
         public bool OnHeapFree(uint pMem, out uint size)
         {
-          Allocation allocation = allocations.RemoveR(pMem) as Allocation;
+          Allocation allocation = pMem == 0 ? null : allocations.RemoveR(pMem) as Allocation;
 
           bool bAlreadyFreed = false;
 
@@ -518,7 +518,7 @@ namespace DrariRio.Viewers
           {
             allocation.OnNativeFree();
             if(allocation.displayRow >= 0 || bAlreadyFreed)
-              allocations[0] = allocation;
+              allocations.Add(0, allocation);
 
             this.byteFree += allocation.size;
             this.blockFree++;
@@ -827,7 +827,7 @@ namespace DrariRio.Viewers
 
       public uint seqId = 0;
 
-      UInt32[] _retAddresses;
+      internal UInt32[] _retAddresses;
       String[] _retNames;
 
       public uint cAllocBytes = 0;
@@ -913,7 +913,10 @@ namespace DrariRio.Viewers
       }
 
       StackTrace stackTrace;
-      if(!stackTraceTable.TryGetValue(key, out stackTrace))
+      // Stacks whose addresses add up to the same sum go on to the next free key.
+      while(stackTraceTable.TryGetValue(key, out stackTrace) && !System.Linq.Enumerable.SequenceEqual(stackTrace._retAddresses, retList))
+        key++;
+      if(stackTrace == null)
       {
         stackTrace = new StackTrace(retList, (uint) (1 + stackTraceTable.Count));
         stackTraceTable[key] = stackTrace;
@@ -2221,7 +2224,7 @@ namespace DrariRio.Viewers
           if(Globals.trace)
           {
             Trace.WriteLine(String.Format("pTraceEvent:0x{0:X8}, curCall:0x{1:X8}",
-              pTraceEvent->functionId, curCall.functionId));
+              pTraceEvent->functionId, curCall == null ? 0 : curCall.functionId));
 
             Trace.WriteLine(String.Format("{0:X8}  {1:X8}  {2:X8}  {3:X8}",
               pTraceEvent->rawData(0),
@@ -4294,6 +4297,7 @@ namespace DrariRio.Viewers
       nativeStackTraceView.Clear();
       nativeHeapView.Clear();
       checkpoints.Clear();
+      stackTraceTable.Clear();
 
       this.InsertCheckpoint();
       this.curCallNode_App = null;
@@ -4528,9 +4532,11 @@ namespace DrariRio.Viewers
             DisplayNode.ExportType.csv, DisplayNode.ExportType.xml, default(DisplayNode.ExportType)
           };
 
-          StreamWriter sw = new StreamWriter(filename);
-          ftv.Export(et[iExportType], sw, bAllRows, bAllCols);
-          sw.Close();
+          using(StreamWriter sw = new StreamWriter(filename))
+          {
+            ftv.Export(et[iExportType], sw, bAllRows, bAllCols);
+            sw.Close();
+          }
           return;
         }
       }
@@ -4545,8 +4551,8 @@ namespace DrariRio.Viewers
       commander.Execute("Main.ViewerRefreshNow");
 
       using(new WaitCursor())
+      using(FileStream stream = File.Create(filename))
       {
-        FileStream stream = File.Create(filename);
         BinaryFormatter ser = new BinaryFormatter();
 
         BinaryWriter writer = new BinaryWriter(stream);
@@ -4574,11 +4580,13 @@ namespace DrariRio.Viewers
     {
       using(new WaitCursor())
       {
+        FileStream stream = null;
         try
         {
-          FileStream stream = File.OpenRead(filename);
+          stream = File.OpenRead(filename);
           BinaryReader reader = new BinaryReader(stream);
           BinaryFormatter ser = new BinaryFormatter();
+          ser.Binder = new SavedTypesBinder(typeof(CallTreeViewer).Assembly, typeof(DisplayNode).Assembly, typeof(ClassInfo).Assembly, Main.debugInfo.GetType().Assembly);
 
           bOffline = true;
           Clear();
@@ -4625,6 +4633,10 @@ namespace DrariRio.Viewers
         catch(Exception e)
         {
           Main.commander.WriteErrorLine("Failure in reading file: " + e.Message);
+        }
+        finally
+        {
+          if(stream != null) stream.Close();
         }
       }
     }

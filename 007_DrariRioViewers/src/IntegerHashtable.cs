@@ -234,6 +234,16 @@ namespace DrariRio.Viewers
 
 			set
 			{
+				System.Collections.ArrayList bucket=buckets[hf(key)];
+				for(int i=0; i<bucket.Count; i++)
+				{
+					Pair p=bucket[i] as Pair;
+					if(p.key==key)
+					{
+						p.obj=value;
+						return;
+					}
+				}
 				Add(key,value);
 			}
 		}

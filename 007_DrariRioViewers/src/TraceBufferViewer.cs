@@ -29,6 +29,7 @@ namespace DrariRio.Viewers
 		protected override void Dispose(bool disposing)
 		{
 			commander.RemoveCommandObject(this);
+			commander.RemoveCommandObject(myToolStrip);
 			if(disposing)
 				viewerHost.OnObjectDying(this);
 			base.Dispose(disposing);
@@ -120,7 +121,7 @@ namespace DrariRio.Viewers
 				else if(pTraceEvent.type==(uint) TraceEventType.GenericMethodLoad)
 					return debugInfo.GetGenericName("GenericMethodId",pTraceEvent.data_0>>16);
 				else if(pTraceEvent.type==(uint) TraceEventType.GenericTypeLoad)
-					return debugInfo.GetGenericName("GenericMethodId",pTraceEvent.data_0>>16);
+					return debugInfo.GetGenericName("GenericClassId",pTraceEvent.data_0>>16);
 				else if(pTraceEvent.type==(uint)TraceEventType.ClassLoad
 					|| pTraceEvent.type==(uint)TraceEventType.ClassUnload
 					)
@@ -252,14 +253,15 @@ namespace DrariRio.Viewers
 			{
 				view.ItemCount=newCount;
 				view.EnsureVisible(newCount-1);
+				lastExpiredCount=fastBuffer.GetExpiredCount();
 			}
 			else if(lastTotalCount!=fastBuffer.GetTotalCount())
 			{
 				view.EnsureVisible(newCount-1);
 				view.RedrawItems(view.GetTopIndex(),newCount-1);
 				lastTotalCount=fastBuffer.GetTotalCount();
-				// The expired count is only refreshed here, so row offsets in GetText follow this
-				// branch.
+				// Both branches refresh the expired count, so row offsets in GetText follow the
+				// buffer.
 				lastExpiredCount=fastBuffer.GetExpiredCount();
 			}
 		}

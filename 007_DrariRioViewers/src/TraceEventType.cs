@@ -5,8 +5,8 @@ namespace DrariRio.Viewers
 	/// <summary>
 	/// Event kinds the TraceBuffer viewer names the data_0 of, as the CTraceEvent.type codes of
 	/// TraceEvent. Not System.Diagnostics.TraceEventType. Enter/leave pair up as the call tree reads
-	/// them (68/120 enter, 69/121 leave, 61/122 unwind); the generic ones carry a GenericMethodId in
-	/// the high 16 bits of data_0.
+	/// them (68/120 enter, 69/121 leave, 61/122 unwind); the generic ones carry a GenericMethodId
+	/// (method load) or a GenericClassId (type load) in the high 16 bits of data_0.
 	/// </summary>
 	enum TraceEventType
 	{

@@ -89,18 +89,6 @@ namespace DrariRio
 
 		public static AmbientValues ambientValues = new AmbientValues();
 
-		// Open reads back only the types that Close writes; any other type in the file is refused.
-		class SettingsBinder : System.Runtime.Serialization.SerializationBinder
-		{
-			public override Type BindToType(string assemblyName, string typeName)
-			{
-				foreach (Type type in new Type[] {typeof(string), typeof(StringCollection), typeof(ArrayList), typeof(RecentNamesList)})
-					if (type.FullName == typeName)
-						return type;
-				throw new System.Runtime.Serialization.SerializationException("Not a settings type: " + typeName);
-			}
-		}
-
 		public static Hashtable ambientSettings = new Hashtable();
 		public static Hashtable projectSettings = new Hashtable();
 
@@ -281,7 +269,7 @@ namespace DrariRio
 						{
 							filename = "userpref.xml";
 							SoapFormatter formatter = new SoapFormatter();
-							formatter.Binder = new SettingsBinder();
+							formatter.Binder = new Util.SavedTypesBinder(typeof(Globals).Assembly);
 							stream = File.OpenRead(filename);
 							
 							string fileVersion = (string) formatter.Deserialize(stream);
