@@ -7,6 +7,13 @@ using Xunit;
 
 namespace DrariRio.Tests
 {
+	// A command object without the attribute: the Commander names it by its type.
+	class CommandCounter
+	{
+		int count;
+		public int Add(int n) { return count += n; }
+	}
+
 	public class CommanderTests
 	{
 		StringBuilder output = new StringBuilder();
@@ -30,6 +37,13 @@ namespace DrariRio.Tests
 			ci.Execute("ShowVars");
 			Assert.Contains("@x=5, a System.UInt32", output.ToString());
 			Assert.Equal(new[] { "print", "two words", "x" }, CommandInterpreter.quotedSplit("print \"two words\" x"));
+
+			// The last output as an object argument (the command unechoed), and before any output.
+			ci.Execute("Echo 0");
+			string last = ci.lastOut;
+			ci.Execute("@o = SetVariable @lastresult");
+			Assert.Equal(last, ci.GetVarStr("@o"));
+			Assert.Equal("", new CommandInterpreter().Execute("SetVariable @lastresult"));
 		}
 
 		[Fact]
@@ -41,6 +55,16 @@ namespace DrariRio.Tests
 			ci.Execute("print hello");
 			ci.Execute("MacroEnd");
 			ci.Execute("greet");
+			// A macro named in a definition is recorded by its name, not run then.
+			ci.Execute("MacroBegin twice");
+			ci.Execute("greet");
+			ci.Execute("greet");
+			ci.Execute("MacroEnd");
+			ci.Execute("MacroBegin greet");
+			ci.Execute("print hi");
+			ci.Execute("MacroEnd");
+			ci.Execute("twice");
+			Assert.Equal(2, Array.FindAll(output.ToString().Split('\n'), l => l.Trim() == "hi").Length);
 			ci.Execute("Repeat 3 print again");
 			Assert.Contains("hello", output.ToString());
 			Assert.Equal(3, Array.FindAll(output.ToString().Split('\n'), l => l.Trim() == "again").Length);
@@ -88,6 +112,14 @@ namespace DrariRio.Tests
 			Assert.Contains("Command not found", logged);
 			Assert.DoesNotContain("after stop", logged);
 			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void ExecFindsAnObjectByItsTypeName()
+		{
+			ci.AddCommandObject(new CommandCounter());
+			Assert.Equal(3, ci.Exec("CommandCounter.Add", 3));
+			Assert.Equal(5, ci.Execute("CommandCounter.Add 2"));
 		}
 
 		[Fact]

@@ -456,7 +456,7 @@ namespace DrariRio.Commander {
       // The whole lowercased line is the macro key, so a macro call takes no arguments. Each
       // stored line goes through Execute, so macros may nest and a failing line does not stop the
       // rest.
-      if (macros.TryGetValue(str.ToLower(), out sp)) {
+      if (macroBeingDefined == null && macros.TryGetValue(str.ToLower(), out sp)) {
 	foreach (string command in sp.action) {
 	  // Execute the command
 	  Execute(command);
@@ -579,9 +579,11 @@ namespace DrariRio.Commander {
 		bReplaceVariables = true;
 		// Special variables matching commands in CommandInterpreter class
 		if (strArgs[ii].ToLower() == "@lastresult") {
-		  strArgs[ii] = lastOut.ToString();
+		  strArgsResolved[ii] = strArgs[ii] = lastOut ?? "";
 		} else if (variables.TryGetValue(strArgs[ii], out strArgsResolved[ii])) {
 		  strArgs[ii] = strArgsResolved[ii].ToString();
+		} else {
+		  strArgsResolved[ii] = strArgs[ii];
 		}
 	      }
 	    }
@@ -675,8 +677,13 @@ namespace DrariRio.Commander {
 
 	  CommandInfo commandInfo = System.Attribute.GetCustomAttribute(o.GetType(), typeof(CommandInfo), false) as CommandInfo;
 	  bool bShouldComp = false;
-	  // An object with no name, or an empty name, serves undotted commands, as in ExecuteDispatch.
-	  if (null == commandInfo || commandInfo.name.Length == 0) {
+	  // An object without the attribute is named as in ExecuteDispatch, by its ICommandInfo or its
+	  // type. An object with an empty name serves undotted commands.
+	  if (null == commandInfo) {
+	    ICommandInfo commandInfoOrig = o as ICommandInfo;
+	    commandInfo = new CommandInfo(null != commandInfoOrig ? commandInfoOrig.name : DrariRio.Util.Misc.TrimTypeName(o.GetType().ToString()));
+	  }
+	  if (commandInfo.name.Length == 0) {
 	    if (!commandName.Contains(".")) {
 	      commandInfo = new CommandInfo();
 	      bShouldComp = true;
