@@ -157,6 +157,29 @@ namespace DrariRio.Tests
 			ic.Exec("ProfilingController.SetProjectName", " ");
 			Assert.False(next.Enabled);
 			Assert.Equal("Open", ic.Execute("ProfilingController.NextTabPage"));
+			// Going to the last page stops where it can't go on.
+			System.Threading.Tasks.Task<object> last = System.Threading.Tasks.Task.Run(() => ic.Execute("ProfilingController.LastTabPage"));
+			Assert.True(last.Wait(5000));
+			Assert.Equal("Open", last.Result);
+		}
+
+		[Fact]
+		public void ExitOptionsAndDllLoadTrackingGoToTheTarget()
+		{
+			CommandInterpreter ic = NewInterpreter();
+			// The exit dialog sends the option chosen.
+			RunningExitForm exit = new RunningExitForm();
+			exit.Show();
+			Find<ComboBox>(exit, c => true).SelectedIndex = 2;
+			Find<Button>(exit, b => b.Text == "OK").PerformClick();
+			exit.Dispose();
+			Assert.Equal(new[] { "DetachDrariRio" }, sent);
+
+			// Resume turns on DLL load tracking when its variable says True.
+			new ProfilerWizardForm(ic);
+			ic.Execute("@TrackDllLoad = SetString True");
+			ic.Exec("ProfilingController.RunResume");
+			Assert.Contains("Track.LoadLibrary true", sent);
 		}
 
 		[Fact]

@@ -2,6 +2,9 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using DrariRio.Commander;
 using DrariRio.Types;
 using DrariRio.Util;
@@ -48,6 +51,17 @@ namespace DrariRio.Tests
 				Assert.Equal("Command not found: NoSuchCommand", reader.ReadLine());
 			}
 			ci.Exec("NamedPipeCommander.Close");
+		}
+
+		[Fact]
+		public void CommanderWindowIgnoresClicksOnNothing()
+		{
+			CommandUI ui = new CommandUI(new CommandInterpreter());
+			// A click on the history or the command list with no row selected does nothing.
+			MethodInfo onMouseClick = typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (Control list in ViewersTests.All(ui).Where(c => c is ListBox || c is ListView))
+				onMouseClick.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0) });
+			ui.Dispose();
 		}
 
 		[Fact]

@@ -330,7 +330,7 @@ namespace DrariRio.Tests
 			viewer.Dispose();
 		}
 
-		static IEnumerable<Control> All(Control control)
+		internal static IEnumerable<Control> All(Control control)
 		{
 			return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 		}

@@ -29,13 +29,13 @@ namespace DrariRio
 			Graphics	g	= pea.Graphics;
 			Rectangle	r	= ClientRectangle;
 
-			g.FillRectangle( new SolidBrush( Color.DarkGreen ), r );
+			g.FillRectangle( Brushes.DarkGreen, r );
 			// Height minus one keeps a full ratio inside the client area.
 			r.Height	= (int)( ( r.Height - 1) * calcRatio() );
 			r.Y			= ClientRectangle.Bottom - r.Height;
 			r.X			+= 1;
 			r.Width		-= 2;
-			g.FillRectangle( new SolidBrush( Color.LimeGreen ), r );
+			g.FillRectangle( Brushes.LimeGreen, r );
 		}
 
 	}

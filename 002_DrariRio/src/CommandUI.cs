@@ -390,9 +390,9 @@ namespace DrariRio
 		[CommandInfo("", "", "Find the string")]
 		void Find(string s)
 		{
-			// The search starts just after the current selection start; if nothing is found, it
-			// wraps and searches again from the beginning.
-			int index = results.Find(s, results.SelectionStart + 1, -1, RichTextBoxFinds.None);
+			// The search starts just after the current selection start, at most at the end of the
+			// text; if nothing is found, it wraps and searches again from the beginning.
+			int index = results.Find(s, Math.Min(results.SelectionStart + 1, results.TextLength), -1, RichTextBoxFinds.None);
 			if (index < 0)
 			{
 				index = results.Find(s);
@@ -407,6 +407,12 @@ namespace DrariRio
 
 		public void WriteError(string str)
 		{
+			// As in WriteNormal, a write from another thread is run on the UI thread.
+			if (InvokeRequired)
+			{
+				Invoke(new WriteDelegate(WriteError), new object[] { str });
+				return;
+			}
 			// Errors are counted even when the message box is turned off.
 			errors++;
 
@@ -458,6 +464,8 @@ namespace DrariRio
 		void history_MouseClick(object sender, EventArgs e)
 		{
 			// SelectedItem is null when the click falls on no item.
+			if (this.history.SelectedItem == null)
+				return;
 			string item = this.history.SelectedItem.ToString();
 			cb.Text = item;
 
@@ -466,6 +474,8 @@ namespace DrariRio
 
 		void history_MouseDoubleClick(object sender, EventArgs e)
 		{
+			if (this.history.SelectedItem == null)
+				return;
 			string item = this.history.SelectedItem.ToString();
 
 			ic.Execute(item);
@@ -476,7 +486,9 @@ namespace DrariRio
 
 		void commandlistView_MouseClick(object sender, EventArgs e)
 		{
-			// SelectedItems[0] throws when nothing is selected.
+			// Nothing is done when no row is selected.
+			if (commandListView.SelectedItems.Count == 0)
+				return;
 			ListViewItem lvi = commandListView.SelectedItems[0];
 			string cmd = lvi.SubItems[1].Text;
 			cb.Text = cmd;
@@ -484,6 +496,8 @@ namespace DrariRio
 
 		void commandlistView_MouseDoubleClick(object sender, EventArgs e)
 		{
+			if (commandListView.SelectedItems.Count == 0)
+				return;
 			ListViewItem lvi = commandListView.SelectedItems[0];
 			string cmd = lvi.SubItems[1].Text;
 			ic.Execute(cmd);

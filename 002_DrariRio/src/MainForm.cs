@@ -168,8 +168,8 @@ namespace DrariRio {
 			{
 				ushort hAtom = (ushort)(int)m.WParam;
 				byte[] cmd = new byte[255];
-				Win32.GlobalGetAtomNameA(hAtom, cmd, 255);
-				string cmdString = Encoding.ASCII.GetString(cmd);
+				uint length = Win32.GlobalGetAtomNameA(hAtom, cmd, 255);
+				string cmdString = Encoding.ASCII.GetString(cmd, 0, (int)length);
 
 				ushort hResult = Win32.GlobalAddAtomA("bye");
 
@@ -318,12 +318,12 @@ namespace DrariRio {
 		void
 		LoadPlugIns() {
 			DirectoryInfo		di		=	new DirectoryInfo(ic.GetVarStr("@InstallDir"));
+			StringCollection	nameList	=	new StringCollection();
 				
 			foreach (FileInfo fi in di.GetFiles("view*.dll")) {
 				try {
 					Assembly plugInAssembly = Assembly.LoadFrom(fi.FullName);
  					
-					StringCollection nameList = new StringCollection();
 					foreach(Type t in plugInAssembly.GetTypes()) {
 						if (t.GetInterface("ITraceViewerFactory")!= null) {
 							Object o					=	Activator.CreateInstance(t);
@@ -1168,7 +1168,7 @@ namespace DrariRio {
 		tabs_SelectedIndexChanged(object obj, EventArgs ea) {
 			if (tabs.SelectedIndex >= 0) {
 				try {
-					MdiChildren[tabs.SelectedIndex].Activate();
+					((Form)formList[tabs.SelectedIndex]).Activate();
 				}
 				catch (Exception) {
 				}

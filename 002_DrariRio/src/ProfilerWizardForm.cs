@@ -1471,6 +1471,10 @@ namespace DrariRio
 								}
 								catch (Exception)
 								{}
+								finally
+								{
+									p.Dispose();
+								}
 							}
 						}
 
@@ -1749,6 +1753,8 @@ namespace DrariRio
 			{
 				if (CanLeaveStateForward() == true)
 					NextTabPage();
+				else
+					break;
 			}
 
 			return GetStateName();
@@ -1818,7 +1824,7 @@ namespace DrariRio
 			if (textBox_ProjectName.Text.Trim() == string.Empty)
 				return false;
 			return textBox_ProjectName.Text.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
-				|| textBox_ProjectName.Text.IndexOfAny(Path.GetInvalidPathChars()) < 0;
+				&& textBox_ProjectName.Text.IndexOfAny(Path.GetInvalidPathChars()) < 0;
 		}
 
 		private bool CanMoveForward()
@@ -2026,8 +2032,7 @@ namespace DrariRio
 				// Extending the rectangle by 2 pixels paints over the border line under the
 				// selected tab.
 				r.Height += 2;
-				Color cl = SystemColors.Control;
-				g.FillRectangle(new SolidBrush(cl), r);
+				g.FillRectangle(SystemBrushes.Control, r);
 			}
  
 			// Draw string. Center the text.
@@ -2041,6 +2046,7 @@ namespace DrariRio
 			sf.Alignment = StringAlignment.Center;
 			irect.Y += 3;
 			g.DrawString(curTab.Text, tabFont, tb, irect, sf);
+			sf.Dispose();
 		}
 
 		private void textBox5_TextChanged(object sender, System.EventArgs e)
@@ -2178,7 +2184,7 @@ namespace DrariRio
 						commander.Execute(s);
 
 				// Track DLL loads - are not part of kernel32 tracking...have to track with hooks
-				if ((object)(commander.GetVar("@TrackDllLoad"))==(object)"True")
+				if (commander.GetVarStr("@TrackDllLoad")=="True")
 				{
 					// Track LoadLibraryEx - Xp Csr, XP Svchosts, W2K Csr
 					object obj = commander.Execute("Pipe.TransactResult Track.LdrpMapDll@24 true 0x1c53f 0x0000a868");

@@ -30,12 +30,13 @@ namespace DrariRio
 
       private void buttonOK_Click(object sender, System.EventArgs e)
       {
-         // The command is sent no matter which option is chosen in the combo box.
+         // The option chosen in the combo box picks the command, ExitProcess when none is chosen.
          ICommander ic = Main.commander;
+         string[] commands = { "ExitProcess", "TerminateProcess 0", "DetachDrariRio" };
 
          // DialogResult.OK closes the dialog only after this click handler returns, so the
          // transaction finishes first.
-         ic.Exec("Pipe.Transact", "ExitProcess");
+         ic.Exec("Pipe.Transact", commands[Math.Max(0, ExitOptionsComboBox.SelectedIndex)]);
       }
 
       /// <summary>
