@@ -53,6 +53,10 @@ namespace DrariRio.Tests
 			Assert.True(DrariRio.Misc.Misc.wildcmp("*", null));
 			Assert.True(DrariRio.Misc.Misc.wildcmp("f?o*", "foobar"));
 			Assert.False(DrariRio.Misc.Misc.wildcmp("a*bc", "axxbd"));
+			// A later * takes several characters; the text around a * does not overlap.
+			Assert.True(DrariRio.Misc.Misc.wildcmp("a*b*c", "axxbyyc"));
+			Assert.True(DrariRio.Misc.Misc.wildcmp("*a*", "a"));
+			Assert.False(DrariRio.Misc.Misc.wildcmp("ab*ba", "aba"));
 			Assert.False(DrariRio.Misc.Misc.wildcmp("ABC", "abc"));
 			Assert.True(DrariRio.Misc.Misc.wildicmp("ABC", "abc"));
 			Assert.True(DrariRio.Misc.Misc.wildicmp("System.*.Form*", "system.windows.forms.form1"));

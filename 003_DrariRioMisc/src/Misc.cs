@@ -39,20 +39,19 @@ public class Misc {
 			return true;
 		}
 		
-		// Rejects inputs too short to hold both the text before * and the text after it.
-		if (s.Length < w || s.Length < wild.Length - w - 1) {
+		// Rejects inputs too short to hold the text before *.
+		if (s.Length < w) {
 			return false;
 		}
 
-		// Splits at the first *: the prefix matches the start of s and the rest matches the
-		// same-length tail of s. Example: "a*bc" against "axxbc" tests "a" against "a", then "bc"
-		// against "bc"; the rest of the pattern may contain further * and recurses.
-		if (wildcmp(wild.Substring(0, w), s.Substring(0, w), bCaseSensitive) && 
-			wildcmp(wild.Substring(w + 1), s.Substring(s.Length - (wild.Length - w - 1)), bCaseSensitive)) 
+		// Splits at the first *: the prefix matches the start of s and the rest matches a tail of
+		// s after the prefix, the * taking what lies between. Example: "a*bc" against "axxbc" tests
+		// "a" against "a", then "bc" against "xxbc", "xbc" and "bc"; the rest of the pattern may
+		// contain further * and recurses.
+		if (wildcmp(wild.Substring(0, w), s.Substring(0, w), bCaseSensitive))
 		{
-			ret = true;
-		} else {
-			ret = false;
+			for (int k = w; k <= s.Length && !ret; k++)
+				ret = wildcmp(wild.Substring(w + 1), s.Substring(k), bCaseSensitive);
 		}
 
 		return ret;
