@@ -187,6 +187,7 @@ namespace DrariRio.Tests
 			File.WriteAllText(script, "#!/bin/sh\necho \"$DrariRio_Suspended $DrariRio_BufferName $1 $2 $(pwd)\" > out.txt\nsleep 1\n");
 			Process.Start("chmod", "+x " + script).WaitForExit();
 			Globals.traceBufferName = "Buf1";
+			Assert.Equal("<none>", ci.Execute("Target.GetName"));
 			object pid = ci.Execute(string.Format("@processId = Target.LaunchManagedSuspended {0} \"one two\" {1}", script, dir));
 			Assert.True((uint)pid > 0);
 			Assert.Equal(true, ci.Execute("Target.IsLaunchedSuspended"));
@@ -217,6 +218,14 @@ namespace DrariRio.Tests
 			Assert.Equal(false, ci.Execute("Target.IsLaunchedSuspended"));
 			Assert.True(Until(() => Main.targetInfo.IsAppExited() && title.StartsWith("Profiling exited")));
 			Assert.Equal(0u, ci.Execute("Target.RunningProcessId"));
+
+			// Launched again without Close: the earlier target's exit leaves the new one's id alone.
+			File.WriteAllText(script, "#!/bin/sh\nsleep ${1}\ntouch done$1\n");
+			ci.Execute(string.Format("Target.LaunchManagedSuspended {0} 1 {1}", script, dir));
+			object second = ci.Execute(string.Format("Target.LaunchManagedSuspended {0} 3 {1}", script, dir));
+			Assert.True(Until(() => File.Exists(Path.Combine(dir, "done1"))));
+			Thread.Sleep(500);
+			Assert.Equal(second, ci.Execute("Target.RunningProcessId"));
 		}
 
 		[Fact]

@@ -281,7 +281,7 @@ do {
 					address = metadataToken;
 				}
 				ClassInfo	parentClassInfo = null;
-				rInfo.classInfoTable.TryGetValue(metadataToken, out parentClassInfo);
+				rInfo.classInfoTable.TryGetValue(parent, out parentClassInfo);
 				ModuleInfo moduleInfo = null;
 				// An unknown module base gets a placeholder module named by its hex base, e.g.
 				// 4194304 becomes "0x400000".

@@ -25,9 +25,8 @@ public void		OpenAssembly(string name)
 	System.Reflection.Module[] modules = assembly.GetModules();
 	foreach (System.Reflection.Module mod in modules) {
 		try {
-			// GetTypes covers the whole assembly, so a multi-module assembly prints every type
-			// once per module.
-			System.Type[] classes = assembly.GetTypes();
+			// Each module lists the types it holds.
+			System.Type[] classes = mod.GetTypes();
 			foreach (System.Type clss in classes) {
 				MethodInfo[] methods = clss.GetMethods();
 				foreach (MethodInfo method in methods) {

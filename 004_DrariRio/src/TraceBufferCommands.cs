@@ -209,6 +209,7 @@ public unsafe void			RestoreContext(string name)
 protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 {
 	if (disposing) {
+		Close();
 		chain_field();
 	}
 }

@@ -96,7 +96,9 @@ namespace DrariRio.Profiler
             DebugApiLauncher dbg = null;
             Thread thread = null;
 
-            // State is reset first so a failed launch does not leave the previous target's ids.
+            // State is reset first so a failed launch does not leave the previous target's ids,
+            // and a previous target that exits later does not reset the new one's.
+            Close();
             runningProcessId = 0;
             suspendedThreadId = 0;
             this.bManagedApp = false;
@@ -161,6 +163,7 @@ namespace DrariRio.Profiler
             {
                 // Unsubscribes so a later exit of the old process does not reset the state.
                 process.Exited -= new EventHandler(OnProcessExited);
+                process.Dispose();
                 process = null;
             }
             processName = "<none>";
@@ -178,7 +181,7 @@ namespace DrariRio.Profiler
         [CommandInfo]
         public virtual string GetName()
         {
-            return process.ProcessName;
+            return processName;
         }
 
         public virtual Process GetProcess()
