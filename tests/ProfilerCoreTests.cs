@@ -226,6 +226,7 @@ namespace DrariRio.Tests
 			Assert.True(Until(() => File.Exists(Path.Combine(dir, "done1"))));
 			Thread.Sleep(500);
 			Assert.Equal(second, ci.Execute("Target.RunningProcessId"));
+			ci.Execute("Target.Close");
 		}
 
 		[Fact]
