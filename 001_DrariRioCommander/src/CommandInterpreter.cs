@@ -685,7 +685,6 @@ namespace DrariRio.Commander {
 	  }
 	  if (commandInfo.name.Length == 0) {
 	    if (!commandName.Contains(".")) {
-	      commandInfo = new CommandInfo();
 	      bShouldComp = true;
 	    }
 	  } else if (commandName.ToLower().StartsWith(commandInfo.name.ToLower() + ".")) {

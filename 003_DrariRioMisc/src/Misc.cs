@@ -50,8 +50,9 @@ public class Misc {
 		// contain further * and recurses.
 		if (wildcmp(wild.Substring(0, w), s.Substring(0, w), bCaseSensitive))
 		{
+			string rest = wild.Substring(w + 1);
 			for (int k = w; k <= s.Length && !ret; k++)
-				ret = wildcmp(wild.Substring(w + 1), s.Substring(k), bCaseSensitive);
+				ret = wildcmp(rest, s.Substring(k), bCaseSensitive);
 		}
 
 		return ret;

@@ -96,11 +96,9 @@ namespace DrariRio.Profiler
             DebugApiLauncher dbg = null;
             Thread thread = null;
 
-            // State is reset first so a failed launch does not leave the previous target's ids,
-            // and a previous target that exits later does not reset the new one's.
+            // Close resets the previous target's state first, so a failed launch does not leave
+            // its ids, and its exit later does not reset the new one's.
             Close();
-            runningProcessId = 0;
-            suspendedThreadId = 0;
             this.bManagedApp = false;
             dbg = new DebugApiLauncher(exFilename, args, folder, pEnvBlk);
             // The launch runs on its own thread and is joined, so the call blocks until the ids
