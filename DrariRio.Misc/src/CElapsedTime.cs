@@ -25,9 +25,8 @@ public class CElapsedTime : IDisposable {
     private void ShowElapsedTime() {
         if (bShow) {
             float t = cpuTime.elapsedTime();
-            float s = t;
             // Six decimals, for example 0.012345 sec.
-            WriteLine(s.ToString("F6") + " sec");
+            WriteLine(t.ToString("F6") + " sec");
         }
     }
 	protected virtual void Dispose(bool disposing) {

@@ -65,8 +65,7 @@ public class Misc {
 	}
     // Return string enclosed in ".
     public static string Quote(string s) {
-        string s2 = "\"" + s + "\"";
-		return s2;
+		return "\"" + s + "\"";
     }
 }
 

@@ -31,10 +31,7 @@ public class okForm : System.Windows.Forms.Form {
 
     private void DisposeComponents() {
         if (this.components != null) {
-            System.IDisposable td = this.components;
-            if (td != null) {
-                td.Dispose();
-            }
+            this.components.Dispose();
         }
     }
 
