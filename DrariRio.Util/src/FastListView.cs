@@ -86,7 +86,7 @@ namespace DrariRio.Util
             int ret = base.CreateColumn(HeaderText, width, align);
             // -2 is the list-view autosize-to-header width. It is applied again once the column
             // exists.
-            if (width == -2)
+            if (width == Win32.LVSCW_AUTOSIZE_USEHEADER)
             {
                 SetColumnWidth(ret, width);
             }
@@ -325,7 +325,7 @@ namespace DrariRio.Util
                     }
                     else
                     {
-                        SetColumnWidth(i, -2);
+                        SetColumnWidth(i, Win32.LVSCW_AUTOSIZE_USEHEADER);
                     }
                 }
             }
@@ -842,20 +842,20 @@ namespace DrariRio.Util
             int msg = m.Msg;
             switch (msg)
             {
-                case 0x0005:    //! WM_SIZE
+                case Win32.WM_SIZE:
                     {
                         Win32.RECT windowRect;
                         Win32.GetWindowRect(Handle, &windowRect);
                         break;
                     }
                 // Reflected messages arrive as 0x2000 plus the original message number.
-                case 0x202B:    //! reflected WM_DRAWITEM
+                case 0x2000 + Win32.WM_DRAWITEM:    //! reflected WM_DRAWITEM
                     {
                             Win32.DRAWITEMSTRUCT* pHdr = (Win32.DRAWITEMSTRUCT*)(void*)(IntPtr)m.LParam;
                             DrawItem(pHdr);
                             return;
                     }
-                case 0x204E:    //! reflected WM_NOTIFY
+                case 0x2000 + Win32.WM_NOTIFY:    //! reflected WM_NOTIFY
                     {
                         Win32.NMHDR* pnmhdr = (Win32.NMHDR*)(void*)(IntPtr)m.LParam;
                             switch ((int)pnmhdr->code)

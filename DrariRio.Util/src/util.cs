@@ -949,7 +949,7 @@ namespace DrariRio.Util
 
         public bool IsSelected(int row)
         {
-            return Win32.SendMessage(Handle, Win32.LVM_GETITEMSTATE, row, Win32.LVNI_SELECTED) == Win32.LVSICF_NOSCROLL;
+            return Win32.SendMessage(Handle, Win32.LVM_GETITEMSTATE, row, Win32.LVNI_SELECTED) == Win32.LVIS_SELECTED;
         }
 
         public void RefreshRow(int iRow)
