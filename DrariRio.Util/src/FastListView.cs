@@ -115,7 +115,7 @@ namespace DrariRio.Util
             {
                 // The order is read on WM_DESTROY, before base handling, while the header control
                 // still exists.
-                case (int)Win32.WM_DESTROY:
+                case Win32.WM_DESTROY:
                     {
                         int colCount = (int)Win32.SendMessage(hwndHeaderCtrl, Win32.HDM_GETITEMCOUNT, 0, 0);
                         int[] setup = new int[colCount];
@@ -195,7 +195,7 @@ namespace DrariRio.Util
             for (int i = 0; i < columnNames.Count; i++)
             {
                 MenuItem cMenu = new MenuItem(columnNames[i], new EventHandler(MenuItemClick_Column));
-                if ((int)columnWidths[i] > 0)
+                if (columnWidths[i] > 0)
                 {
                     cMenu.Checked = true;
                 }
@@ -211,13 +211,13 @@ namespace DrariRio.Util
             bool[] vcolItems = new bool[columnWidths.Count];
             for (int col = 0; col < vcolItems.Length; col++)
             {
-                vcolItems[col] = bAllCols || ((int)columnWidths[OrderToIndex(col)] > 0);
+                vcolItems[col] = bAllCols || (columnWidths[OrderToIndex(col)] > 0);
             }
 
             string[] headerTexts = new string[columnNames.Count];
             for (int i = 0; i < headerTexts.Length; i++)
             {
-                headerTexts[i] = (String)columnNames[OrderToIndex(i)];
+                headerTexts[i] = columnNames[OrderToIndex(i)];
             }
 
             switch (exportType)
@@ -579,7 +579,7 @@ namespace DrariRio.Util
             // This must equal the width that DrawItem computes, or clicks would miss the drawn
             // buttons.
             int visualDepthWidth = 2 * bSize.Width;
-            int left = rect.Left + (int)visualDepthWidth * (int)node.displayDepth;
+            int left = rect.Left + visualDepthWidth * (int)node.displayDepth;
             buttonCenter = new Point(left + visualDepthWidth / 2, rect.Top + border + bSize.Height / 2);
             buttonRect = new Rectangle(buttonCenter.X - bSize.Width / 2, buttonCenter.Y - bSize.Height / 2, bSize.Width, bSize.Height);
             crossSize = new Size(buttonRect.Width - crossBounds * 2, buttonRect.Height - crossBounds * 2);
@@ -624,7 +624,7 @@ namespace DrariRio.Util
             Size crossSize;
             GetButtonInfo(node, rect, out buttonCenter, out buttonRect, out crossSize);
             int width = 2 * buttonRect.Width;
-            int left = rect.Left + (int)width * (int)node.displayDepth;
+            int left = rect.Left + width * (int)node.displayDepth;
             GraphicsState state = graphics.Save();
 
             if (bDrawButtons)
@@ -637,7 +637,7 @@ namespace DrariRio.Util
 
                 // Clipped to column 0's width so depth lines and the button do not spill into the
                 // next column.
-                graphics.Clip = new Region(new Rectangle(rect.Left, rect.Top, (int)columnWidths[0], rect.Height));
+                graphics.Clip = new Region(new Rectangle(rect.Left, rect.Top, columnWidths[0], rect.Height));
                 for (int i = 0; i < node.displayDepth; i++)
                 {
                     graphics.DrawLine(lightPen, rect.Left + width / 2 + i * width, rect.Top, rect.Left + width / 2 + i * width, rect.Bottom);
@@ -736,10 +736,10 @@ namespace DrariRio.Util
                 int l2 = rect.Left;
                 for (int i = 0; i < col; i++)
                 {
-                    l2 += (int)columnWidths[OrderToIndex(i)];
+                    l2 += columnWidths[OrderToIndex(i)];
                 }
 
-                RectangleF r = new Rectangle(l2, rect.Top, (int)columnWidths[indexCol], rect.Height);
+                RectangleF r = new Rectangle(l2, rect.Top, columnWidths[indexCol], rect.Height);
 
                 //! The column zero leaves room for the buttons, vertical lines, and image
                 //! Other columns have the same left as r, but a different with.
@@ -851,19 +851,19 @@ namespace DrariRio.Util
                 // Reflected messages arrive as 0x2000 plus the original message number.
                 case 0x2000 + Win32.WM_DRAWITEM:    //! reflected WM_DRAWITEM
                     {
-                            Win32.DRAWITEMSTRUCT* pHdr = (Win32.DRAWITEMSTRUCT*)(void*)(IntPtr)m.LParam;
+                            Win32.DRAWITEMSTRUCT* pHdr = (Win32.DRAWITEMSTRUCT*)m.LParam;
                             DrawItem(pHdr);
                             return;
                     }
                 case 0x2000 + Win32.WM_NOTIFY:    //! reflected WM_NOTIFY
                     {
-                        Win32.NMHDR* pnmhdr = (Win32.NMHDR*)(void*)(IntPtr)m.LParam;
+                        Win32.NMHDR* pnmhdr = (Win32.NMHDR*)m.LParam;
                             switch ((int)pnmhdr->code)
                             {
                                 case Win32.NM_DBLCLK:
                                 case Win32.NM_CLICK:
                                     {
-                                        Win32.NMLISTVIEW *nmlistview = (Win32.NMLISTVIEW*)(void*)(IntPtr)m.LParam;
+                                        Win32.NMLISTVIEW *nmlistview = (Win32.NMLISTVIEW*)m.LParam;
                                         // iItem is -1 when the click is not on a row.
                                         if (nmlistview->iItem == -1) break;
                                         int row = nmlistview->iItem;

@@ -31,7 +31,7 @@ namespace DrariRio.Util
 			// add to hash
 			storage[idx] = defaultValue;
 			
-			return (int) defaultValue;
+			return defaultValue;
 		}
 
 		public int Count 

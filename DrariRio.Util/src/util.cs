@@ -19,8 +19,8 @@ namespace DrariRio.Util
 
     public class Win32 // kernel32, GDIT32; already exists in x86 dev studio
     {
-        public const int GWL_STYLE = ((int)(-16));
-        public const int GWL_EXSTYLE = ((int)(-20));
+        public const int GWL_STYLE = -16;
+        public const int GWL_EXSTYLE = -20;
 
         public const int VK_MULTIPLY = 0x6A;
         public const int VK_ADD = 0x6B;
@@ -742,7 +742,7 @@ namespace DrariRio.Util
         public bool SetColumnWidth(int col, int width)
         {
             // The message returns nonzero on success. This method reports true only for exactly 1.
-            return ((uint)Win32.SendMessage(Handle, Win32.LVM_SETCOLUMNWIDTH, col, width) == 1);
+            return (Win32.SendMessage(Handle, Win32.LVM_SETCOLUMNWIDTH, col, width) == 1);
         }
 
 
@@ -771,30 +771,30 @@ namespace DrariRio.Util
             // list-view is their parent window.
             case Win32.WM_NOTIFY:
 			{
-				Win32.NMHDR * pnmh = (Win32.NMHDR *)(IntPtr)m.LParam;
+				Win32.NMHDR * pnmh = (Win32.NMHDR *)m.LParam;
 				switch ((int)pnmh->code)
 				{
                     case Win32.HDN_ITEMCHANGING:
                     {
-                        Win32.NMHEADER * nmhead = (Win32.NMHEADER *)(IntPtr)m.LParam;
-                        Win32.HDITEM * hitm = (Win32.HDITEM *)(IntPtr)(nmhead->pitem);
+                        Win32.NMHEADER * nmhead = (Win32.NMHEADER *)m.LParam;
+                        Win32.HDITEM * hitm = (Win32.HDITEM *)(nmhead->pitem);
 
                         // Header change notices can carry changes other than width. The cached
                         // width is updated only when the width bit is set, and it is stored before
                         // the change is applied.
                         if ((hitm->mask & Win32.HDI_WIDTH) != 0)
-                            columnWidths[(int)nmhead->iItem] = (int)(hitm->cxy);
+                            columnWidths[nmhead->iItem] = hitm->cxy;
                         break;
                     }
                     case Win32.HDN_ITEMCHANGED:
                     {
-                        Win32.NMHEADER * nmhead = (Win32.NMHEADER *)(IntPtr)m.LParam;
-                        Win32.HDITEM * hitm = (Win32.HDITEM *)(IntPtr)(nmhead->pitem);
+                        Win32.NMHEADER * nmhead = (Win32.NMHEADER *)m.LParam;
+                        Win32.HDITEM * hitm = (Win32.HDITEM *)(nmhead->pitem);
 
                         // The resize callback fires after the change has been applied, with the
                         // new pixel width.
                         if ((hitm->mask & Win32.HDI_WIDTH) != 0 && columnResizeCallback != null)
-                            columnResizeCallback((int)nmhead->iItem, (int)hitm->cxy);
+                            columnResizeCallback(nmhead->iItem, hitm->cxy);
                         break;
                     }
 				}
@@ -805,7 +805,7 @@ namespace DrariRio.Util
             // here and not in the plain WM_NOTIFY case.
             case 0x2000 + Win32.WM_NOTIFY: // notifications reflected back from the parent
 			{
-				Win32.NMHDR * pnmh = (Win32.NMHDR *)(IntPtr)m.LParam;
+				Win32.NMHDR * pnmh = (Win32.NMHDR *)m.LParam;
 				switch ((int)pnmh->code)
 				{
 					case Win32.LVN_GETDISPINFOW:
@@ -869,7 +869,7 @@ namespace DrariRio.Util
                         // names. The guard keeps the old column's header from being reset in that
                         // case.
                         if (sortCol < columnNames.Count)
-                            SetHeaderText(sortCol, (string)columnNames[sortCol]);
+                            SetHeaderText(sortCol, columnNames[sortCol]);
                         // The sort column is updated before the callback runs, so the callback and
                         // the header marker below both see the newly clicked column.
                         sortCol = lvInfo.iSubItem;
@@ -883,7 +883,7 @@ namespace DrariRio.Util
                         // The leading asterisk marks the sorted column. The stored name stays
                         // without the marker, so it can be restored when another column is
                         // clicked.
-                        SetHeaderText(sortCol, (string)"*" + columnNames[sortCol]);
+                        SetHeaderText(sortCol, "*" + columnNames[sortCol]);
                         return;
                     }
 
@@ -923,7 +923,7 @@ namespace DrariRio.Util
                             {
                                 Win32.NMLISTVIEW * pNMI;
 
-                                pNMI = (Win32.NMLISTVIEW *)(IntPtr)(m.LParam);
+                                pNMI = (Win32.NMLISTVIEW *)(m.LParam);
                                 // A click on empty space reports item -1. It is filtered out so
                                 // the callbacks only ever receive real row indexes.
                                 if (pNMI->iItem != -1)
@@ -935,7 +935,7 @@ namespace DrariRio.Util
                             {
                                 Win32.NMLISTVIEW * pNMI;
 
-                                pNMI = (Win32.NMLISTVIEW *)(IntPtr)(m.LParam);
+                                pNMI = (Win32.NMLISTVIEW *)(m.LParam);
                                 if (pNMI->iItem != -1)
                                     dblclkCallback(pNMI->iItem, new Point(pNMI->ptAction.x, pNMI->ptAction.y));
                             }
