@@ -129,9 +129,7 @@ namespace DrariRio.Util
 				form.TopMost = true;
  
 				// The form opens at the mouse pointer. StartPosition Manual keeps that Location.
-				System.Drawing.Point pt = Control.MousePosition;
-
-				form.Location = pt;
+				form.Location = Control.MousePosition;
 
 				form.StartPosition = FormStartPosition.Manual;
 				

@@ -145,9 +145,7 @@ namespace DrariRio.Util
             }
             else if (col < width)
             {
-                int val = values[col];
-                string cText = val.ToString("N0");
-                return cText;
+                return values[col].ToString("N0");
             }
             else
             {

@@ -222,8 +222,7 @@ namespace DrariRio.Util
 
 			static string csvExcel(string s)
 				{
-					string s2 = s.Replace(",", "");
-					return s2;
+					return s.Replace(",", "");
 				}
 
 			static string csvQuote(string s)

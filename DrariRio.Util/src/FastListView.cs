@@ -110,8 +110,7 @@ namespace DrariRio.Util
         
         protected override unsafe void WndProc(ref System.Windows.Forms.Message m)
         {
-            int msg = m.Msg;
-            switch (msg)
+            switch (m.Msg)
             {
                 // The order is read on WM_DESTROY, before base handling, while the header control
                 // still exists.
@@ -225,8 +224,7 @@ namespace DrariRio.Util
                 case DisplayNode.ExportType.csvExcel:
                 case DisplayNode.ExportType.csv:
                     {
-                        String sep = ",";
-                        CsvWriter cw = new CsvWriter(sw, sep);
+                        CsvWriter cw = new CsvWriter(sw, ",");
                         // The first header is always written, even when that column is hidden.
                         cw.WriteStartCol(headerTexts[0]);
                         for (int col = 1; col < ColCount; col++)
@@ -803,8 +801,7 @@ namespace DrariRio.Util
                             string val2 = val;
                             int dotIdx = val2.IndexOf(".");
                             if (dotIdx >= 0) val2 = val2.Substring(0, dotIdx);
-                            SizeF size2 = graphics.MeasureString(val2, font);
-                            float width2 = size2.Width;
+                            float width2 = graphics.MeasureString(val2, font).Width;
                             float maxWidth = graphics.MeasureString("-0.123456789", font).Width;
                             if (width2 <= maxWidth)
                             {
@@ -839,8 +836,7 @@ namespace DrariRio.Util
 
         protected override unsafe void WndProc(ref Message m)
         {
-            int msg = m.Msg;
-            switch (msg)
+            switch (m.Msg)
             {
                 case Win32.WM_SIZE:
                     {

@@ -57,8 +57,7 @@ namespace DrariRio.Util
 				object val = persist.GetInit(full, defaultValue);
 				// A stored value that is not a boxed int makes this cast throw, and the default is
 				// returned.
-				int ret = (int) val;
-				return ret;
+				return (int) val;
 			}				
 			catch(Exception)
 			{

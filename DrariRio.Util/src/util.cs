@@ -516,8 +516,7 @@ namespace DrariRio.Util
         /// </summary>
         protected int OrderToIndex(int iOrder)
         {
-            int iPos = (int)Win32.SendMessage(hwndHeaderCtrl, Win32.HDM_ORDERTOINDEX, iOrder, 0);
-            return (iPos);
+            return (int)Win32.SendMessage(hwndHeaderCtrl, Win32.HDM_ORDERTOINDEX, iOrder, 0);
         }
 
 		/// <summary>

@@ -112,8 +112,7 @@ namespace DrariRio
 
 		public static string BuildAppDataFullname(string filename)
 			{
-				string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + filename;
-				return path;
+				return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + filename;
 			}
 		
 	// Paths
@@ -175,8 +174,7 @@ namespace DrariRio
 			{
 				get
 				{
-					string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\DrariRio\Projects";
-					return path;
+					return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\DrariRio\Projects";
 				}
 			}
 
@@ -184,10 +182,7 @@ namespace DrariRio
 			{
 				get
 				{
-					string fileName;
-					fileName = Application.ExecutablePath;
-					string path = Path.GetDirectoryName(fileName);
-					return path;
+					return Path.GetDirectoryName(Application.ExecutablePath);
 				}
 			}
 
@@ -205,8 +200,7 @@ namespace DrariRio
 
 		public static string GetSymbolFilename()
 			{
-				string path = string.Format(@"{0}gcSymbols_{1}.out", Path.GetTempPath(), Process.GetCurrentProcess().Id);
-				return path;
+				return string.Format(@"{0}gcSymbols_{1}.out", Path.GetTempPath(), Process.GetCurrentProcess().Id);
 			}
 		
 		public static string[] GetProfilerEnvironment()
