@@ -34,7 +34,7 @@ namespace DrariRio.Util
     {
         public String viewName;
         SavedInt savedInt_SortCol;
-        SavedIntMap savedIntValues_ColWidths;
+        SavedIntMap savedColWidthsMap;
         SavedIntMap savedOrderMap;
 
         void OnColumnSort(int col)
@@ -47,9 +47,9 @@ namespace DrariRio.Util
 
         void OnColumnResize(int idx, int width)
         {
-            if (savedIntValues_ColWidths != null)
+            if (savedColWidthsMap != null)
             {
-                savedIntValues_ColWidths[idx] = width;
+                savedColWidthsMap[idx] = width;
             }
         }
 
@@ -63,7 +63,7 @@ namespace DrariRio.Util
             {
                 viewName = settingsFileBasename;
                 savedInt_SortCol = new SavedInt(Settings.Project, 0, settingsFileBasename + "_SortCol");
-                savedIntValues_ColWidths = new SavedIntMap(Settings.Project, settingsFileBasename + "_ColWidths");
+                savedColWidthsMap = new SavedIntMap(Settings.Project, settingsFileBasename + "_ColWidths");
                 savedOrderMap = new SavedIntMap(Settings.Project, settingsFileBasename + "_OrderArray");
             }
             sortColumnCallback += new SortColumnCallback(OnColumnSort);
@@ -77,11 +77,11 @@ namespace DrariRio.Util
 
         override public unsafe int CreateColumn(String HeaderText, int width, int align)
         {
-            if (savedIntValues_ColWidths != null)
+            if (savedColWidthsMap != null)
             {
                 // Returns the saved width for this column index if there is one, otherwise the
                 // given default.
-                width = savedIntValues_ColWidths.Init(_columnCount, width);
+                width = savedColWidthsMap.Init(_columnCount, width);
             }
             int ret = base.CreateColumn(HeaderText, width, align);
             // -2 is the list-view autosize-to-header width. It is applied again once the column
@@ -592,10 +592,10 @@ namespace DrariRio.Util
         void DrawItem(DisplayNode node, Rectangle rect, Graphics graphics, Boolean bDrawButtons, Boolean bDrawColZeroText, Boolean bIsSelected)
         {
             {
-                DisplayNodeX node2 = node as DisplayNodeX;
-                if (node2 != null)
+                DisplayNodeX nodeX = node as DisplayNodeX;
+                if (nodeX != null)
                 {
-                    node2.ResetStale();
+                    nodeX.ResetStale();
                 }
             }
             Color bgColor;
@@ -798,14 +798,14 @@ namespace DrariRio.Util
                         //! minus the size of the full number as a string "-0.123456789".
                         if ((val[0] >= '0' && val[0] <= '9') || val[0] == '-')
                         {
-                            string val2 = val;
-                            int dotIdx = val2.IndexOf(".");
-                            if (dotIdx >= 0) val2 = val2.Substring(0, dotIdx);
-                            float width2 = graphics.MeasureString(val2, font).Width;
+                            string truncated = val;
+                            int dotIdx = truncated.IndexOf(".");
+                            if (dotIdx >= 0) truncated = truncated.Substring(0, dotIdx);
+                            float truncatedWidth = graphics.MeasureString(truncated, font).Width;
                             float maxWidth = graphics.MeasureString("-0.123456789", font).Width;
-                            if (width2 <= maxWidth)
+                            if (truncatedWidth <= maxWidth)
                             {
-                                r.X += (maxWidth - width2);
+                                r.X += (maxWidth - truncatedWidth);
                             }
                         }
                     }

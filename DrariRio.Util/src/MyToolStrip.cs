@@ -139,10 +139,10 @@ namespace DrariRio.Util
 					{	// save dropdown list item in dropdown list, suggested text
 						Main.commander.Execute(commandText + Text);
 						ComboBox c = ComboBox;
-						string g = c.Text;
-						c.Items.Remove(g);
-						c.Items.Add(g);
-						c.Text = g;
+						string text = c.Text;
+						c.Items.Remove(text);
+						c.Items.Add(text);
+						c.Text = text;
 						c.SelectAll();
 						c.Focus();
 					}

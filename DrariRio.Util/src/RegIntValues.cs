@@ -53,17 +53,17 @@ namespace DrariRio.Util
 				// Each index has its own registry value, e.g. name "Widths" and idx 3 give
 				// "Widths.3".
 				string fullName = String.Format("{0}.{1}", _name, idx);
-				object obj = regKey.GetValue(fullName);
+				object oVal = regKey.GetValue(fullName);
 				// An absent value is created with the default, so it is found on the next read.
-				if (obj == null)
+				if (oVal == null)
 				{
 					regKey.SetValue(fullName, defaultValue);
-					obj = defaultValue;
+					oVal = defaultValue;
 				}
 				regKey.Close();
 
 				// If the stored value is not an int, this cast throws and the default is returned.
-				return (int) obj;
+				return (int) oVal;
 			}
 			catch(Exception)
 			{

@@ -817,14 +817,14 @@ namespace DrariRio.Util
                         if ((lvdispinfo.item.mask&Win32.LVIF_TEXT)!=0)
                         {
                             // get the pointer to a string that will replace LV_ITEM.pszText
-							string temp=GetText(lvdispinfo.item.iItem, lvdispinfo.item.iSubItem, lvdispinfo.item.cchTextMax-1);
-							if (temp==null)
-								temp="";
+							string text=GetText(lvdispinfo.item.iItem, lvdispinfo.item.iSubItem, lvdispinfo.item.cchTextMax-1);
+							if (text==null)
+								text="";
 
 							// The size counts the terminator. A 5-character string needs 6 chars.
 							// If cchTextMax is 4, the size is cut to 4, so 3 characters and a null
 							// are written.
-							int size=temp.Length+1;
+							int size=text.Length+1;
 
 							if (size>lvdispinfo.item.cchTextMax) // don't overrun
 								size=lvdispinfo.item.cchTextMax;
@@ -834,7 +834,7 @@ namespace DrariRio.Util
 							// Only size-1 characters are copied, so the last slot is always free
 							// for the null, even when the text was cut to fit the list-view's
 							// buffer.
-							temp.CopyTo(0,s,0,size-1);
+							text.CopyTo(0,s,0,size-1);
                             s[size - 1]='\0';
                             // The text is written straight into the buffer the list-view owns at
                             // pszText. The buffer is not replaced by a pointer to managed memory,
