@@ -387,7 +387,7 @@ namespace DrariRio.Commander {
 
     public object ExecuteParse(string str) {
       object o = null;
-      o = ExecuteParse_1(str);
+      o = ParseAndDispatch(str);
       WriteResult(o);
       return o;
     }
@@ -409,7 +409,7 @@ namespace DrariRio.Commander {
     /// <summary>
     /// Input starting with '%' is a comment and is ignored.
     /// </summary>
-    public object ExecuteParse_1(string str) {
+    public object ParseAndDispatch(string str) {
       str = str.Trim();
       if (str.Length == 0) return null;
       // Comment if the first letter is a '%'
@@ -668,7 +668,7 @@ namespace DrariRio.Commander {
       }
       throw new System.Exception("Command not found: " + strAll);
     }
-    public object ExecArgs_1(string commandName, object[] args)
+    public object ExecArgsDispatch(string commandName, object[] args)
     {
       object returnValue = null;
       foreach (object o in commandObjects)
@@ -746,7 +746,7 @@ namespace DrariRio.Commander {
 	}
 	// Errors are caught below, so level is restored. The return is null on failure, and the stack
 	// trace is always printed.
-	returnValue = ExecArgs_1(commandName, args);
+	returnValue = ExecArgsDispatch(commandName, args);
 	WriteResult(returnValue);
       }
       catch (System.Exception ex)
