@@ -228,7 +228,6 @@ namespace DrariRio.Commander {
     public string ExecReplace(Match m) {
       object o = null;
       string str = m.Groups[1].Captures[0].ToString();
-      string strRaw = m.Captures[0].ToString();
       o = ExecuteParse(str);
       if (o == null) return "";
       if (o.GetType() == typeof(string)) return o.ToString();
@@ -278,8 +277,7 @@ namespace DrariRio.Commander {
     public string Time(string str) {
       CPU_time cpu_time = new CPU_time();
       Execute(str);
-      float f = cpu_time.elapsedTime();
-      return f.ToString("f6");
+      return cpu_time.elapsedTime().ToString("f6");
     }
 
     [CommandInfo("", "", "Toggle showing of stack trace when exception occurs")]
@@ -323,11 +321,6 @@ namespace DrariRio.Commander {
       AddErrorOutput(errorExecOutput);
       object o = Execute(s);
       RemoveErrorOutput(errorExecOutput);
-      string returnString;
-      if (o == null)
-	returnString = "";
-      else
-	returnString = string.Format("{0}, a {1}", o.ToString(), o.GetType().ToString());
       StringBuilder sbOut = new StringBuilder(string.Format(">{0}\n", s));
       if (errorBuffer.Str().Length > 0)
 	sbOut.Append(string.Format("{0}\n", errorBuffer.Str()));
@@ -343,7 +336,7 @@ namespace DrariRio.Commander {
 	{
 	  Object[] a = new Object[1];
 	  a[0] = s;
-	  Object r = Main.synchronizeInvoke.Invoke(new Delegate_ThreadSafeWrite(ThreadSafeWrite), a);
+	  Main.synchronizeInvoke.Invoke(new Delegate_ThreadSafeWrite(ThreadSafeWrite), a);
 	}
       else {
 	// Synchronized on the main thread
@@ -662,7 +655,7 @@ namespace DrariRio.Commander {
 	      }
 	      return returnValue;
 	    }
-	    finally {((IDisposable)cpuTime).Dispose();}
+	    finally {cpuTime.Dispose();}
 	  }
 	}
       }
@@ -772,16 +765,14 @@ namespace DrariRio.Commander {
     public virtual object Exec(string commandName)
     {
       object[] props = new object[0];
-      object returnValue = ExecArgs(commandName, props);
-      return returnValue;
+      return ExecArgs(commandName, props);
     }
 
     public virtual object Exec(string commandName, object arg0)
     {
       object[] props = new object[1];
       props[0] = arg0;
-      object returnValue = ExecArgs(commandName, props);
-      return returnValue;
+      return ExecArgs(commandName, props);
     }
 
     public virtual object Exec(string commandName, object arg0, object arg1)
@@ -789,8 +780,7 @@ namespace DrariRio.Commander {
       object[] props = new object[2];
       props[0] = arg0;
       props[1] = arg1;
-      object returnValue = ExecArgs(commandName, props);
-      return returnValue;
+      return ExecArgs(commandName, props);
     }
 
     [CommandInfo("", "", "Show the last result")]
@@ -921,7 +911,7 @@ namespace DrariRio.Commander {
     {
       System.Reflection.FieldInfo[] myFieldInfo;
 
-      Type myType = (Type) o.GetType();
+      Type myType = o.GetType();
       // Get the public and private fields.
       myFieldInfo = myType.GetFields(BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Public);
       for (int ii = 0; ii < myFieldInfo.Length; ++ii) {
