@@ -897,8 +897,8 @@ namespace DrariRio.Commander {
       foreach (object obj in commandObjects)
 	{
 	  WriteLine(obj.GetType().ToString());
-	  Type o = obj.GetType();
-	  Type[] interfaces = o.GetInterfaces();
+	  Type type = obj.GetType();
+	  Type[] interfaces = type.GetInterfaces();
 	  for (int ii = 0; ii < interfaces.Length; ++ii) {
 	    Type i = interfaces[ii];
 	    WriteLine(string.Format("  {0}", i.FullName));
@@ -947,17 +947,17 @@ namespace DrariRio.Commander {
     /// The lookup goes by the type's full name through GetInterface, returning the first registered
     /// object that implements it.
     /// </summary>
-    public virtual Object this[System.Type name]
+    public virtual Object this[System.Type type]
     {
       get {
-	return GetObjectInterface(name.ToString());
+	return GetObjectInterface(type.ToString());
       }
     }
     public virtual ArrayList CommandObjects
     {
       get{return commandObjects;}
     }
-    protected virtual void Dispose(bool a)  {if (a) hi();}
+    protected virtual void Dispose(bool disposing)  {if (disposing) hi();}
     public void Dispose() {Dispose(true); GC.SuppressFinalize(this);}
   }
 }
