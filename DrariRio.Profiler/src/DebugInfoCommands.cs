@@ -158,8 +158,7 @@ public void NativeSymbols_AddFromFile(string filename, uint moduleBase)
 [DrariRio.Types.CommandInfo]
 public StringCollection GetSymbols()
 {
-	StringCollection ret = null;
-	ret = new StringCollection();
+	StringCollection ret = new StringCollection();
 	{
 		foreach (KeyValuePair<uint, FuncInfo> pair in nativeInfo.funcInfoTable) {
 			ret.Add(pair.Value.name);
@@ -175,8 +174,7 @@ public StringCollection GetSymbols()
 [DrariRio.Types.CommandInfo]
 public StringCollection GetModules()
 {
-	StringCollection ret = null;
-	ret = new StringCollection();
+	StringCollection ret = new StringCollection();
 	{
 		foreach (KeyValuePair<uint, ModuleInfo> pair in nativeInfo.moduleInfoTable) {
 			ret.Add(pair.Value.name);
@@ -193,8 +191,7 @@ public StringCollection GetModules()
 public StringCollection GetModuleFunctions(
 	string moduleName)
 {
-	StringCollection ret = null;
-	ret = new StringCollection();
+	StringCollection ret = new StringCollection();
 	{
 		foreach (KeyValuePair<uint, FuncInfo> pair in nativeInfo.funcInfoTable) {
 			if (pair.Value.moduleInfo.name == moduleName) {
@@ -264,17 +261,12 @@ public virtual unsafe void Refresh()
 				uint srcfile_index = (uint)p.ReadInt();
 				string status = p.GetWord();
 				string desc = p.ReadToEnd();
-				RunInfo runInfo = null;
-				string srcfile_name = null;
 				RunInfo rInfo = nativeInfo;
 				string srcFile = "<unknown>";
 
-do {
-
 				if (type == "native") {
 					rInfo = nativeInfo;
-					uint moduleTableKey = srcfile_index;
-					srcfileNames.TryGetValue(moduleTableKey, out srcFile);
+					srcfileNames.TryGetValue(srcfile_index, out srcFile);
 					// For native functions the metadataToken field carries the address, and the
 					// srcfile index selects a file name from SetSrcfile; a missing index leaves
 					// srcFile null, not "<unknown>".
@@ -286,16 +278,13 @@ do {
 				// An unknown module base gets a placeholder module named by its hex base, e.g.
 				// 4194304 becomes "0x400000".
 				if (!rInfo.moduleInfoTable.TryGetValue(moduleBase, out moduleInfo)) {
-					uint v = moduleBase;
-					moduleInfo = new ModuleInfo(moduleBase, "", string.Format("0x{0}", v.ToString("x")), "");
+					moduleInfo = new ModuleInfo(moduleBase, "", string.Format("0x{0}", moduleBase.ToString("x")), "");
 					rInfo.moduleInfoTable.Add(moduleBase, moduleInfo);
 				}
 
 				// The indexer lets a later Function line with the same id replace the earlier
 				// entry.
 				rInfo.funcInfoTable[id] = new FuncInfo(status, address, srcFile, parentClassInfo, moduleInfo, desc);
-
-} while (false);
 			}else if (keyword == "SetSrcfile") {
 				uint assemblyId = (uint)p.ReadInt();
 				string srcfile_name = p.GetWord();
@@ -327,19 +316,15 @@ do {
 				string filePath = p.GetWord();
 				// A managed module replaces any entry with the same id and is not added to
 				// namedModuleInfoTable, so GetModuleAddress cannot find it by name.
-				if (true) {
-					nativeInfo.moduleInfoTable[moduleInfoId] = new ModuleInfo(moduleInfoId, Path.GetDirectoryName(filePath), Path.GetFileName(filePath), Path.GetExtension(filePath));
-				}
+				nativeInfo.moduleInfoTable[moduleInfoId] = new ModuleInfo(moduleInfoId, Path.GetDirectoryName(filePath), Path.GetFileName(filePath), Path.GetExtension(filePath));
 			}else if (keyword == "ArrayClass") {
 				uint classId = (uint)p.ReadInt();
 				uint rankType = (uint)p.ReadInt();
 
-				do {
-					// GetClassInfo inserts a placeholder for an unseen element type, so an array
-					// class can be defined before its element class.
-					ClassInfo classInfo = GetClassInfo(rankType);
-					nativeInfo.classInfoTable[classId] = new ClassInfo("Array of " + classInfo.name, classInfo.superName, classInfo.size, false);
-				} while (false);
+				// GetClassInfo inserts a placeholder for an unseen element type, so an array
+				// class can be defined before its element class.
+				ClassInfo classInfo = GetClassInfo(rankType);
+				nativeInfo.classInfoTable[classId] = new ClassInfo("Array of " + classInfo.name, classInfo.superName, classInfo.size, false);
 			}else if (keyword == "GenericName") {
 				string key = p.GetWord();
 				uint nameId = (uint)p.ReadInt();
@@ -371,16 +356,14 @@ do {
 
 public virtual string GetAppName()
 {
-	string ret = "unimplemented";
-	return ret;
+	return "unimplemented";
 }
 
 [DrariRio.Types.CommandInfo]
 public virtual FuncInfo GetFuncInfo(uint functionId_or_address,
 		[MarshalAs(UnmanagedType.U1)] bool bManaged)
 {
-	FuncInfo ret = null;
-	return ret;
+	return null;
 }
 
 [DrariRio.Types.CommandInfo]
@@ -393,8 +376,7 @@ public virtual string GetFunctionName(uint functionId_or_address,
 	if (rInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
 		ret = funcInfo.name;
 	}else {
-		uint v = functionId_or_address;
-		ret = string.Format("unknown:0x{0}", v.ToString("x"));
+		ret = string.Format("unknown:0x{0}", functionId_or_address.ToString("x"));
 	}
 	return ret;
 }
@@ -423,8 +405,7 @@ public virtual string GetFunctionStatus(uint functionId_or_address,
 	if (rInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
 		ret = funcInfo.status;
 	}else {
-		uint v = functionId_or_address;
-		ret = string.Format("unknown:0x{0}", v.ToString("x"));
+		ret = string.Format("unknown:0x{0}", functionId_or_address.ToString("x"));
 	}
 	return ret;
 }
@@ -433,8 +414,7 @@ public virtual string GetFunctionStatus(uint functionId_or_address,
 public virtual string GetFunctionShortName(uint functionId_or_address,
 		[MarshalAs(UnmanagedType.U1)] bool bManaged)
 {
-	string ret = null;
-	ret = GetFunctionName(functionId_or_address, bManaged);
+	string ret = GetFunctionName(functionId_or_address, bManaged);
 	// i is forced to -1, so the full name is always returned.
 	int i = ret.IndexOf('!');
 	i = -1;
@@ -519,10 +499,8 @@ public virtual uint GetModuleAddress(string moduleFullname)
 public virtual ClassInfo GetClassInfo(uint classId)
 {
 	ClassInfo classInfo = null;
-	classInfo = null;
 	if (!nativeInfo.classInfoTable.TryGetValue(classId, out classInfo)) {
-		uint v = classId;
-		classInfo = new ClassInfo(string.Format("[undefined:0x{0}]", v.ToString("x")), "[unknown]", 0, false);
+		classInfo = new ClassInfo(string.Format("[undefined:0x{0}]", classId.ToString("x")), "[unknown]", 0, false);
 		nativeInfo.classInfoTable[classId] = classInfo;
 	}
 	return classInfo;
@@ -531,8 +509,7 @@ public virtual ClassInfo GetClassInfo(uint classId)
 [DrariRio.Types.CommandInfo]
 public virtual ulong GetClkFreq()
 {
-	ulong ret = clkFreq;
-	return ret;
+	return clkFreq;
 }
 
 /// <summary>

@@ -22,14 +22,12 @@ public DummyDbgSym(DrariRio.Types.ICommander hci) {
 /// </summary>
 [DrariRio.Types.CommandInfo]
 public int	Init(uint processId) {
-	int ret = 0;
-	return ret;
+	return 0;
 }
 
 [DrariRio.Types.CommandInfo]
 public int	Uninit() {
-	int ret = 1;
-	return ret;
+	return 1;
 }
 
 /// <summary>
@@ -51,10 +49,7 @@ public string	GetSymbolFromAddr(uint address) {
 public class MyModule {
 	public static void	Init(Types.ICommander ic)
 	{
-		TraceBufferCommands traceBufferCommands = null;
-
-		traceBufferCommands = new TraceBufferCommands(ic);
-		ic.AddCommandObject(traceBufferCommands);
+		ic.AddCommandObject(new TraceBufferCommands(ic));
 		ic.AddCommandObject(new ManagedDebugInfo(ic));
 		Module1.MyModule_Init(ic);
 		ic.AddCommandObject(new DummyDbgSym(ic));

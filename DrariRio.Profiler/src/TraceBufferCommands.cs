@@ -44,11 +44,7 @@ unsafe public bool				Close()
 {
 	bool ret = false;
 	if (this.pTraceHost != null) {
-		CTraceHost* p = pTraceHost;
-		if (p != null) 
-		{
-			Module1.DeleteTraceHost(p);
-		}
+		Module1.DeleteTraceHost(pTraceHost);
 		pTraceHost = null;
 		ret = true;
 	}
@@ -60,13 +56,11 @@ unsafe public bool				Close()
 
 public IFastBuffer		GetIFastBuffer()
 {
-	IFastBuffer ret = this;
-	return ret;
+	return this;
 }
 public IFastBufferRange		GetIFastBufferRange()
 {
-	IFastBufferRange ret = this;
-	return ret;
+	return this;
 }
 
 #region IFastBuffer
@@ -79,14 +73,12 @@ public virtual unsafe bool		IsOpen()
 }
 public virtual string		GetDescription()
 {
-	string ret = "FastBuffer";
-	return ret;
+	return "FastBuffer";
 }
 [DrariRio.Types.CommandInfo("")]
 public virtual uint		GetEventsPerSecPeak()
 {
-	uint ret = eventsPerSecPeak;
-	return ret;
+	return eventsPerSecPeak;
 }
 [DrariRio.Types.CommandInfo("")]
 public virtual unsafe uint		GetEventsTotal()

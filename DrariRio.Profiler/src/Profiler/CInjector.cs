@@ -31,8 +31,7 @@ namespace DrariRio.Profiler
         /// </summary>
         public string DoRemoteAction(string str)
         {
-            string ins = str;
-            return ins;
+            return str;
         }
     }
 }

@@ -39,8 +39,7 @@ namespace DrariRio.Profiler
         [return: MarshalAs(UnmanagedType.U1)]
         private bool FlushBeforeTransact([MarshalAs(UnmanagedType.U1)] bool bVal)
         {
-            bool ret = this.bFlushBeforeTransact = bVal;
-            return ret;
+            return this.bFlushBeforeTransact = bVal;
         }
 
         [CommandInfo("Open a pipe for a dllName")]
@@ -48,9 +47,8 @@ namespace DrariRio.Profiler
         {
             string pipename = null;
 
-            uint pid = processId;
-            // Example: dllName "x" and pid 1234 give "gcServer_x_1234".
-            pipename = String.Format("gcServer_{0}_{1}", dllName, pid.ToString());
+            // Example: dllName "x" and processId 1234 give "gcServer_x_1234".
+            pipename = String.Format("gcServer_{0}_{1}", dllName, processId.ToString());
             Open(pipename);
         }
         
@@ -59,16 +57,15 @@ namespace DrariRio.Profiler
         {
             string pipename = null;
 
-            uint pid = processId;
-            // Example: pid 1234 gives "DrariRioPipeServer_1234".
-            pipename = String.Format("DrariRioPipeServer_{0}", pid.ToString());
+            // Example: processId 1234 gives "DrariRioPipeServer_1234".
+            pipename = String.Format("DrariRioPipeServer_{0}", processId.ToString());
             Open(pipename);
         }
 
         [CommandInfo("Disconnect a pipe")]
         unsafe void Disconnect()
         {
-            int ret = DisconnectNamedPipe(hPipe);
+            DisconnectNamedPipe(hPipe);
         }
 
         [CommandInfo]
@@ -99,35 +96,24 @@ namespace DrariRio.Profiler
         [return: MarshalAs(UnmanagedType.U1)]
         bool RecvTimeoutPrompt([MarshalAs(UnmanagedType.U1)] bool bEnable)
         {
-            bool ret;
-
-            bool beval;
-
-            beval = this.bRecvTimeoutPrompt;
+            bool previous = this.bRecvTimeoutPrompt;
             this.bRecvTimeoutPrompt = bEnable;
-            ret = beval;
-            return ret;
+            return previous;
         }
 
         [CommandInfo("Send to a pipe, then read until a completion status is received")]
         [return: MarshalAs(UnmanagedType.U1)]
         private bool Transact(string str)
         {
-            string result = null;
-
-            result = this.TransactResult(str);
+            string result = this.TransactResult(str);
             // True when a reply was received, even if it was not a completion line.
-            bool ret = result != null;
-            return ret;
+            return result != null;
         }
 
         [CommandInfo("Send to a pipe, then read until a completion status is received")]
         string TransactResult(string str)
         {
-            string resultResult = null;
-
             string result = null;
-            result = null;
             // Stale replies from earlier commands are echoed and dropped so they are not taken as
             // this reply.
             if (bFlushBeforeTransact)
@@ -150,8 +136,7 @@ namespace DrariRio.Profiler
             }
             // Null when the send failed or the read ended without a line; otherwise the last line
             // read.
-            resultResult = result;
-            return resultResult;
+            return result;
         }
     }
 }
