@@ -15,7 +15,7 @@ public ManagedDebugInfo(Types.ICommander ic) {
 	this.ic = ic;
 }
 
-private void chain_field()
+private void ReleaseMembers()
 {
 }
 [DrariRio.Types.CommandInfo]
@@ -52,7 +52,7 @@ public void		OpenAssembly(string name)
 protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
 {
 	if (disposing) {
-		chain_field();
+		ReleaseMembers();
 	}
 }
 public void Dispose()

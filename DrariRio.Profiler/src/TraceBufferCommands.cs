@@ -27,7 +27,7 @@ public uint						eventsPerSecPeak = 0;
 /// <summary>
 /// Removes the debug-info command object from the commander when this object is disposed.
 /// </summary>
-private void					chain_field()
+private void					ReleaseMembers()
 {
 	ic.RemoveCommandObject(debugInfoCommands);
 }
@@ -202,7 +202,7 @@ protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 {
 	if (disposing) {
 		Close();
-		chain_field();
+		ReleaseMembers();
 	}
 }
 public void Dispose()
