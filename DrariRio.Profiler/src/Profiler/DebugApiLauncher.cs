@@ -16,7 +16,6 @@ namespace DrariRio.Profiler
         private string progName;
         private string args;
         private string folder;
-        string dllName;
         private unsafe void* pEnvBlk;
         public uint suspendedThreadId;
         public uint processId;
@@ -26,7 +25,6 @@ namespace DrariRio.Profiler
             this.progName = progName;
             this.args = args;
             this.folder = folder;
-            this.dllName = dllName;
             this.pEnvBlk = pEnvBlk;
         }
 
