@@ -12,8 +12,7 @@ namespace Profiler {
 //====================================================================
 
 [System.Serializable]
-[DrariRio.Types.
-CommandInfo("DebugInfo")]
+[DrariRio.Types.CommandInfo("DebugInfo")]
 public class DebugInfoCommands: DrariRio.Types.ISlowBuffer, DrariRio.Types.IDebugInfo
 {
 	/// <summary>

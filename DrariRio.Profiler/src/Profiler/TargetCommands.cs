@@ -50,11 +50,9 @@ namespace DrariRio.Profiler
         public void UpdateMainTitle()
         {
             string str;
-            IViewerHost viewerHost;
 
-            str = null;
             // Without a viewer host there is no window, so the title is left alone.
-            viewerHost = DrariRio.Types.Main.viewerHost;
+            IViewerHost viewerHost = DrariRio.Types.Main.viewerHost;
             if (viewerHost != null)
             {
                 str = "DrariRio: World's fastest profiler";
