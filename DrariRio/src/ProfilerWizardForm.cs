@@ -377,7 +377,7 @@ namespace DrariRio
 			this.listBoxProjects.Size = new System.Drawing.Size(313, 160);
 			this.listBoxProjects.TabIndex = 1;
 			this.toolTip1.SetToolTip(this.listBoxProjects, "List of existing projects");
-			this.listBoxProjects.SelectedIndexChanged += new System.EventHandler(this.listBox1_SelectedIndexChanged);
+			this.listBoxProjects.SelectedIndexChanged += new System.EventHandler(this.listBoxProjects_SelectedIndexChanged);
 			this.listBoxProjects.DoubleClick += new System.EventHandler(this.NextButton_Click);
 			// 
 			// tabPage2
@@ -551,7 +551,7 @@ namespace DrariRio
 			this.textBoxArgs.Name = "textBoxArgs";
 			this.textBoxArgs.Size = new System.Drawing.Size(286, 20);
 			this.textBoxArgs.TabIndex = 11;
-			this.textBoxArgs.TextChanged += new System.EventHandler(this.textBox4_TextChanged);
+			this.textBoxArgs.TextChanged += new System.EventHandler(this.textBoxArgs_TextChanged);
 			// 
 			// tabPage3
 			// 
@@ -1114,7 +1114,7 @@ namespace DrariRio
 			this.buttonSymbols.Text = "...";
 			this.buttonSymbols.TextAlign = System.Drawing.ContentAlignment.TopCenter;
 			this.toolTip1.SetToolTip(this.buttonSymbols, "View all trigger functions");
-			this.buttonSymbols.Click += new System.EventHandler(this.button9_Click);
+			this.buttonSymbols.Click += new System.EventHandler(this.buttonSymbols_Click);
 			// 
 			// tabPage5
 			// 
@@ -1898,7 +1898,7 @@ namespace DrariRio
 			return false;
 		}
 
-		private void listBox1_SelectedIndexChanged(object sender, System.EventArgs e)
+		private void listBoxProjects_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
 			if (this.listBoxProjects.SelectedIndex >= 0)
 				commander.Exec("ProfilingController.SetProjectName", this.listBoxProjects.SelectedItem.ToString());
@@ -2001,7 +2001,7 @@ namespace DrariRio
 				this.Text = "Profiling Controller: <no project>";
 		}
 
-		private void textBox4_TextChanged(object sender, System.EventArgs e)
+		private void textBoxArgs_TextChanged(object sender, System.EventArgs e)
 		{
 		}
 
@@ -2075,7 +2075,7 @@ namespace DrariRio
 			SetTriggerFunc(cb.SelectedItem.ToString());
 		}
 
-		private void button9_Click(object sender, System.EventArgs e)
+		private void buttonSymbols_Click(object sender, System.EventArgs e)
 		{
 			SymbolsForm symForm = new SymbolsForm();
 			symForm.StartPosition = FormStartPosition.CenterParent;
