@@ -127,7 +127,7 @@ namespace DrariRio
 		[CommandInfo("", "", "Base commands only")]
 		void LoadCommandChooser()
 		{
-			LoadCommandChooserXX(ic.CommandObjects.ToArray() as object[], false);
+			LoadCommandChooserXX(ic.CommandObjects.ToArray(), false);
 		}
 
 		/// <summary>
@@ -137,7 +137,7 @@ namespace DrariRio
 		[CommandInfo("", "", "Extended commands")]
 		void LoadCommandChooserX()
 		{
-			LoadCommandChooserXX(ic.CommandObjects.ToArray() as object[], true);
+			LoadCommandChooserXX(ic.CommandObjects.ToArray(), true);
 		}
 
 		[CommandInfo("", "", "Add the commandInfo for an object ")]
@@ -400,7 +400,7 @@ namespace DrariRio
 			if (index >= 0)
 			{
 				results.Focus();
-				results.Select(index, (int)s.Length);
+				results.Select(index, s.Length);
 				results.ScrollToCaret();
 			}
 		}

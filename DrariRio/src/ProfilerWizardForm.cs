@@ -1406,7 +1406,7 @@ namespace DrariRio
 						StringCollectionCommands.WriteToFile(commander.GetVar("@ManagedHookCriteria") as StringCollection, "ManagedHookCriteria.txt");
 
 					// Set up the buffers
-					string bufferFilename = (string)(commander.GetVarStr("@SlowBufferName"));
+					string bufferFilename = commander.GetVarStr("@SlowBufferName");
 					// A bare file name is placed in the current directory, which is the project
 					// directory at this point. For example, "slow.buf" in C:\proj becomes
 					// C:\proj\slow.buf. The full path is built here because it is passed to the
@@ -1537,7 +1537,7 @@ namespace DrariRio
 					foreach (object obj in commander.GetVarNames(@"^@Viewers\.Create\."))
 					{
 						string name = obj as string;
-						if (((string)(commander.GetVarStr(name)) == "True"))
+						if (commander.GetVarStr(name) == "True")
 						{
 							name = name.Replace("@Viewers.Create.", "");
 							commander.Execute("Main.StartNamedViewer " + name);
@@ -1604,7 +1604,7 @@ namespace DrariRio
 			{
 				case "Target":
 				{
-					string oldExeName = (string)commander.GetVarStr("@Target.Name");
+					string oldExeName = commander.GetVarStr("@Target.Name");
 					// @Target.Name still holds the previously saved value here, because
 					// WritePageSettings at the end of this method has not run yet. That is what
 					// lets a changed exe name be detected.
@@ -1668,11 +1668,11 @@ namespace DrariRio
 					// the order Detach, ExitProcess, TerminateProcess.
 					if (! Main.targetInfo.IsAppExited())
 					{
-						if ((string)commander.GetVarStr("@Stop.Detach") == "True")
+						if (commander.GetVarStr("@Stop.Detach") == "True")
 							commander.Execute("Pipe.transact DetachDrariRio");
-						else if ((string)commander.GetVarStr("@Stop.ExitProcess") == "True")
+						else if (commander.GetVarStr("@Stop.ExitProcess") == "True")
 							commander.Execute("Pipe.transact ExitProcess 0");
-						else if ((string)commander.GetVarStr("@Stop.TerminateProcess") == "True")
+						else if (commander.GetVarStr("@Stop.TerminateProcess") == "True")
 							commander.Execute("Pipe.transact TerminateProcess 0");
 					}
 					break;
@@ -2278,7 +2278,7 @@ namespace DrariRio
 		private void button_DefineHooks(object sender, System.EventArgs e)
 		{
 			StringCollection fileContents = StringCollectionCommands.ReadFromFile("ManagedHookCriteria.txt");
-			int origDefault = (int)defaultHookSafety.curValue;
+			int origDefault = defaultHookSafety.curValue;
 			DateTime oldTime = System.DateTime.Now;
 			HookSetupForm form = new HookSetupForm(fileContents, defaultHookSafety);
 			if (form.ShowDialog(this) == DialogResult.OK)
