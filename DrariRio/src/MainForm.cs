@@ -326,8 +326,7 @@ namespace DrariRio {
  					
 					foreach(Type t in plugInAssembly.GetTypes()) {
 						if (t.GetInterface("ITraceViewerFactory")!= null) {
-							Object o					=	Activator.CreateInstance(t);
-							ITraceViewerFactory	tvf		=	o as ITraceViewerFactory;
+							ITraceViewerFactory	tvf		=	Activator.CreateInstance(t) as ITraceViewerFactory;
 
 							viewerFactoryList.Add(tvf);
 							nameList.Add(tvf.GetMenuName());
@@ -452,8 +451,8 @@ namespace DrariRio {
 			tscbTimeUnit.SelectedIndexChanged += new EventHandler(timeUnitComboBoxSelectedIndexChanged);
 			tscbTimeUnit.BackColor			=	SystemColors.Control; // toolStrip background
 			Graphics	g					=	CreateGraphics();
-			SizeF		tscbTimeUnitWidth	=	g.MeasureString("microsec", tscbTimeUnit.Font);
-			tscbTimeUnit.ComboBox.Width		=	(int) tscbTimeUnitWidth.Width + 20;
+			SizeF		textSize	=	g.MeasureString("microsec", tscbTimeUnit.Font);
+			tscbTimeUnit.ComboBox.Width		=	(int) textSize.Width + 20;
 			tscbTimeUnit.ToolTipText		=	"Time presentation unit";
 			
 			ToolStripComboBox tscbTimePrecision	=	new ToolStripComboBox();
@@ -472,8 +471,8 @@ namespace DrariRio {
 			tscbTimePrecision.SelectedIndex			=	timePrecision.curValue;
 			tscbTimePrecision.SelectedIndexChanged	+=	new EventHandler(timePrecisionComboBoxSelectedIndexChanged);
 			tscbTimePrecision.BackColor				=	SystemColors.Control; // toolStrip background
-			tscbTimeUnitWidth						=	g.MeasureString("1.123456789 sec", tscbTimeUnit.Font);
-			tscbTimePrecision.ComboBox.Width		=	(int) tscbTimeUnitWidth.Width + 20;
+			textSize						=	g.MeasureString("1.123456789 sec", tscbTimeUnit.Font);
+			tscbTimePrecision.ComboBox.Width		=	(int) textSize.Width + 20;
 			tscbTimePrecision.ToolTipText			=	"Time presentation precision";
 			
 			
@@ -489,8 +488,8 @@ namespace DrariRio {
 			percentPrecisonComboBox.SelectedIndex			=	numberFormatInfo.PercentDecimalDigits;
 			percentPrecisonComboBox.SelectedIndexChanged	+=	new EventHandler(percentPrecisionComboBoxSelectedIndexChanged);
 			percentPrecisonComboBox.BackColor				=	SystemColors.Control; // toolStrip background
-			tscbTimeUnitWidth									=	g.MeasureString("0.123456%", percentPrecisonComboBox.Font);
-			percentPrecisonComboBox.ComboBox.Width			=	(int) tscbTimeUnitWidth.Width + 20;
+			textSize									=	g.MeasureString("0.123456%", percentPrecisonComboBox.Font);
+			percentPrecisonComboBox.ComboBox.Width			=	(int) textSize.Width + 20;
 			percentPrecisonComboBox.ToolTipText				=	"Percent presentation precision";
 			
 			g.Dispose();
@@ -507,7 +506,7 @@ namespace DrariRio {
 		[CommandInfo()]
 		void OpenViewerFromFile() {
 			StringBuilder	sb	=	new StringBuilder("All viewer files|");
-			StringBuilder	sb1	=	new StringBuilder("");
+			StringBuilder	viewerFilters	=	new StringBuilder("");
 			
 			int				n	=	0;
 			foreach(ITraceViewerFactory tvf in viewerFactoryList) {
@@ -519,13 +518,13 @@ namespace DrariRio {
                     sb.Append(s);
 
 					s =	String.Format("|{0}|*{1}", tvf.GetMenuName(), tvf.GetFileExtension());
-					sb1.Append(s);
+					viewerFilters.Append(s);
 					n++;
 				}
 			}
 
             OpenFileDialog dlg  = new OpenFileDialog();
-            dlg.Filter          = sb.ToString() + sb1.ToString() + "|All files(*.*)|*.*";
+            dlg.Filter          = sb.ToString() + viewerFilters.ToString() + "|All files(*.*)|*.*";
             dlg.RestoreDirectory= true;
             dlg.InitialDirectory= System.IO.Directory.GetCurrentDirectory();
             if (dlg.ShowDialog() == DialogResult.OK) {
@@ -620,19 +619,19 @@ namespace DrariRio {
 					break;
 
 				case "Email support..."			:
-					string fn	=	String.Format("{0}\\log.txt", Globals.ProjectsPath);
-					string fn2	=	String.Format("{0}\\log.dup.txt", Globals.ProjectsPath);
+					string logFileName	=	String.Format("{0}\\log.txt", Globals.ProjectsPath);
+					string logDupFileName	=	String.Format("{0}\\log.dup.txt", Globals.ProjectsPath);
 					bool bFile	=	false;
 
-					SavedString	emailAddr		=	new SavedString(Settings.Main, "SmtpHost", "");
+					SavedString	smtpHost		=	new SavedString(Settings.Main, "SmtpHost", "");
 					EmailForm	emailForm		=	new EmailForm();
 					emailForm.tbSubject.Text	=	"DrariRio support";
 					emailForm.tbTo.Text			=	"support@vendor.example";
 					emailForm.tbFrom.Text		=	"";
 					if (bFile) {
-						emailForm.tbFile.Text	=	fn2;
+						emailForm.tbFile.Text	=	logDupFileName;
 					}
-					emailForm.tbSmtpHost.Text	=	emailAddr.curValue;
+					emailForm.tbSmtpHost.Text	=	smtpHost.curValue;
 
 					string registerText			=	License.RegisteredText;
 
@@ -649,7 +648,7 @@ namespace DrariRio {
 					emailForm.tbFrom.Text	=	License.FindNameValue(registerText, "Email=");
 
 					if (DialogResult.OK ==	emailForm.ShowDialog(this)) {
-						emailAddr.curValue	=	emailForm.tbSmtpHost.Text;
+						smtpHost.curValue	=	emailForm.tbSmtpHost.Text;
 					}
 
 					break;
@@ -774,13 +773,13 @@ namespace DrariRio {
 					break;
 
 	            case "Symbol server and search paths...":
-					SymSrvForm theDlg	=	new SymSrvForm();
-					theDlg.ShowDialog(this);
+					SymSrvForm symSrvDlg	=	new SymSrvForm();
+					symSrvDlg.ShowDialog(this);
 	                break;
 
 	            case "Source files search paths":
-					SrcSearchPaths theDlg1	=	new SrcSearchPaths();
-					theDlg1.ShowDialog(this);
+					SrcSearchPaths srcPathsDlg	=	new SrcSearchPaths();
+					srcPathsDlg.ShowDialog(this);
 	                break;
 
 	            case "Symbol library diagnostic output":
@@ -1131,8 +1130,8 @@ namespace DrariRio {
 			string	lookForFile		=	Path.GetFileName(name);
 
 			for (bool bFound = true; bFound; )  {
-				char[]	searchPaths	=	{ ';' };
-				string[] pathList		=	SrcSearchPaths.searchPaths.curValue.Split(searchPaths);
+				char[]	separators	=	{ ';' };
+				string[] pathList		=	SrcSearchPaths.searchPaths.curValue.Split(separators);
 
 				foreach (string s in pathList) {
 					try {
