@@ -1452,8 +1452,7 @@ namespace DrariRio
 						if (cb_StartMode.SelectedIndex == 1)
 						{
 							// Find process with specified name
-							Process[] pa = Process.GetProcesses();
-							foreach (Process p in pa)
+							foreach (Process p in Process.GetProcesses())
 							{
 								// Reading MainModule throws for processes this one cannot open,
 								// such as system or other-user processes. Those are skipped rather
@@ -1553,8 +1552,7 @@ namespace DrariRio
 					// of hook files.
 					NativeHookFiles.UpdateDirectory();
 					
-					string cmd = commander.GetVarStr("@Native.Instrument_function_calls");
-					if (cmd == "True")
+					if (commander.GetVarStr("@Native.Instrument_function_calls") == "True")
 						NativeHookFiles.Build();
 
 					// UI
@@ -2457,8 +2455,7 @@ namespace DrariRio
 		private string CollectProfileData(bool bOn)
 		{
 			this.checkBox_FastBuffer.Checked = bOn;
-			object obj =commander.Exec("Pipe.transact", string.Format("FastBuffer.Enable {0}", bOn));
-			return obj as string;
+			return commander.Exec("Pipe.transact", string.Format("FastBuffer.Enable {0}", bOn)) as string;
 		}
 
 		[CommandInfo("", "", "")]
