@@ -711,7 +711,7 @@ namespace DrariRio.Viewers
         uint hHeap = (*p).data_0;
         ushort methodId = 0;
 
-        bool bIsLight = (*p).type == 113;
+        bool bIsLight = (*p).type == TraceEvent.GenericAlloc;
         if(bIsLight)
         {
           methodId = (ushort) (hHeap >> 16);
@@ -734,7 +734,7 @@ namespace DrariRio.Viewers
 
         uint header = (*p).data_0;
 
-        if((*p).type == 114)
+        if((*p).type == TraceEvent.GenericFree)
           header &= (uint) 65535;
 
         HeapCounter heapCounter = GetHeapCounter(header, false);
@@ -2166,7 +2166,7 @@ namespace DrariRio.Viewers
 
           if(curCall == null)
           {
-            if(pTraceEvent->type == 68)  // managed
+            if(pTraceEvent->type == TraceEvent.FunctionEnter)  // managed
               curCall = new CallNode_Func(this, pTraceEvent->functionId, true);
             else
               curCall = new CallNode_Func(this, pTraceEvent->functionId, false);
@@ -3268,7 +3268,7 @@ namespace DrariRio.Viewers
 
         if(curCall == null || this.callNode_Thread.callNode_App.alwaysNewCallNode_FunctionId == pTraceEvent->functionId)
         {
-          if(pTraceEvent->type == 68)  // managed
+          if(pTraceEvent->type == TraceEvent.FunctionEnter)  // managed
             curCall = new CallNode_Func(this.callNode_Thread, pTraceEvent->functionId, true);
           else
             curCall = new CallNode_Func(this.callNode_Thread, pTraceEvent->functionId, false);
@@ -4371,57 +4371,57 @@ namespace DrariRio.Viewers
 
           switch(pTraceEvent->type)
           {
-            case 19:
+            case TraceEvent.JITCompilationStarted:
               GetCallNode_Thread(pTraceEvent).OnJITCompilationStarted(pTraceEvent);  
               break;
-            case 20:
+            case TraceEvent.JITCompilationFinished:
               GetCallNode_Thread(pTraceEvent).OnJITCompilationFinished(pTraceEvent);  
               break;
 
-            case 25:
+            case TraceEvent.ThreadCreated:
               GetCallNode_Thread(pTraceEvent);
               break;
 
-            case 46:
+            case TraceEvent.ObjectAllocated:
               GetCallNode_Thread(pTraceEvent).OnObjectAllocated(
                 debugInfo.GetClassInfo(pTraceEvent->classId));
               break;
 
-            case 50:
+            case TraceEvent.ExceptionThrown:
               this.GetCallNode_Thread(pTraceEvent).ExceptionThrown();
               break;
-            case 61:
-            case 122:
+            case TraceEvent.ExceptionUnwindFunctionLeave:
+            case TraceEvent.NativeFunctionAbnormalExit:
               this.GetCallNode_Thread(pTraceEvent).ExceptionUnwind(pTraceEvent);
               break;
 
-            case 127: foreach(CallNode_Thread thread in this.GetCallNode_App(pTraceEvent).runThreadTable){
+            case TraceEvent.ProcessDetach: foreach(CallNode_Thread thread in this.GetCallNode_App(pTraceEvent).runThreadTable){
                         if(thread != null)thread.OnThreadDetach(pTraceEvent);} break;
-            case 129: this.GetCallNode_Thread(pTraceEvent).OnThreadDetach(pTraceEvent); break;
+            case TraceEvent.ThreadDetach: this.GetCallNode_Thread(pTraceEvent).OnThreadDetach(pTraceEvent); break;
 
-            case 68: case 120: 
+            case TraceEvent.FunctionEnter: case TraceEvent.NativeFunctionEnter: 
                 if(pTraceEvent->functionId == 0x380000)
                   this.cMatch++;
                 this.cMatch++;
                 this.GetCallNode_Thread(pTraceEvent).OnFunctionEnter(pTraceEvent); 
                 break;
 
-            case 69: case 121: 
+            case TraceEvent.FunctionLeave: case TraceEvent.NativeFunctionExit: 
               this.cMatch ++;
               this.GetCallNode_Thread(pTraceEvent).OnFunctionLeave(pTraceEvent); 
               break;
 
-            case 109:
+            case TraceEvent.HeapInitAlloc:
               this.checkpoints.Peek().OnHeapAlloc(pTraceEvent, null, null);
               break;
 
-            case 104:
+            case TraceEvent.HeapReAlloc:
               this.checkpoints.Peek().OnHeapReAlloc((*pTraceEvent)[0],
                 (*pTraceEvent)[1], (*pTraceEvent)[2], (*pTraceEvent)[3]);
               break;
 
-            case 103:
-            case 113:
+            case TraceEvent.HeapAlloc:
+            case TraceEvent.GenericAlloc:
               CallNodeBase callContext = this.GetCallNode_Thread(pTraceEvent).GetCurCall();
               if(callContext == null) callContext = this.GetCallNode_Thread(pTraceEvent);
 
@@ -4437,8 +4437,8 @@ namespace DrariRio.Viewers
               this.checkpoints.Peek().OnHeapAlloc(pTraceEvent, callContext, stackTrace);
               break;
 
-            case 105:
-            case 114:
+            case TraceEvent.HeapFree:
+            case TraceEvent.GenericFree:
               foreach(MyHeaps c in checkpoints)
               {
                 if(c.OnHeapFree(pTraceEvent))
@@ -4446,37 +4446,37 @@ namespace DrariRio.Viewers
               }
               break;
 
-            case 106:
+            case TraceEvent.HeapVerifyBegin:
               foreach(MyHeaps c in checkpoints)
               {
                 c.OnVerifyBegin(pTraceEvent->data_0);
               }
               break;
-            case 107:
+            case TraceEvent.HeapVerify:
               foreach(MyHeaps c in checkpoints)
               {
                 c.OnVerify(pTraceEvent->data_0, pTraceEvent->data_1, pTraceEvent->data_2);
               }
               break;
-            case 108:
+            case TraceEvent.HeapVerifyEnd:
               foreach(MyHeaps c in checkpoints)
               {
                 c.OnVerifyEnd(pTraceEvent->data_0);
               }
               break;
-            case 102:
+            case TraceEvent.HeapDestroy:
               foreach(MyHeaps c in checkpoints)
               {
                 c.OnHeapDestroy(pTraceEvent->data_0 );
               }
               break;
-            case 110:
+            case TraceEvent.HeapLeaksBegin:
               foreach(MyHeaps c in checkpoints)
               {
                 c.OnHeapLeaksBegin(pTraceEvent->data_0);
               }
               break;
-            case 111:
+            case TraceEvent.HeapLeak:
               foreach(MyHeaps c in checkpoints)
               {
                 if(c.OnHeapLeak(pTraceEvent->data_0, pTraceEvent->data_1))

@@ -41,7 +41,7 @@ namespace DrariRio.Viewers
 		/// </summary>
 		bool ValidTimeField(uint traceEventType)
 		{
-			return ! (traceEventType>=101 && traceEventType<=114);
+			return ! (traceEventType>=TraceEvent.HeapCreate && traceEventType<=TraceEvent.GenericFree);
 		}
 
 		/// <summary>
