@@ -497,7 +497,7 @@ namespace DrariRio.Viewers
 
             allocations[pMem] = newAllocation;
             newAllocation.OnNativeAlloc();
-            this.byteAlloc += (uint) newAllocation.size;
+            this.byteAlloc += newAllocation.size;
             this.blockAlloc++;
           }
           this.sequence = sequence;
@@ -852,8 +852,8 @@ namespace DrariRio.Viewers
               else
               {
                 string funcName = Main.commander.Exec("DbgSym.GetSymbolFromAddr",_retAddresses[i]) as string;
-                string fileName = (string)string.Format("0x{0}",_retAddresses[i].ToString("X"));
-                _retNames[i] = (string)string.Format("{0}, {1}",funcName,fileName);
+                string fileName = string.Format("0x{0}",_retAddresses[i].ToString("X"));
+                _retNames[i] = string.Format("{0}, {1}",funcName,fileName);
               }
             }
           }
@@ -2347,7 +2347,7 @@ namespace DrariRio.Viewers
       public override DisplayNodeX Parent { get { return null; } set {} }
       public override DisplayNodeX Next { get { return null; } set {} }
       public CallNode_Thread m_FirstChild = null;
-      public override DisplayNodeX FirstChild { get { return (DisplayNodeX) m_FirstChild; } set { m_FirstChild = value as CallNode_Thread; } }
+      public override DisplayNodeX FirstChild { get { return m_FirstChild; } set { m_FirstChild = value as CallNode_Thread; } }
 
       public override String GetName(object context){
         return name;
@@ -3798,7 +3798,7 @@ namespace DrariRio.Viewers
       {
         if(allocation.allocationCallContext != null)
         {
-          this.ShowTreeNode((CallNodeBase) allocation.allocationCallContext);
+          this.ShowTreeNode(allocation.allocationCallContext);
         }
 
         if(allocation.stackTrace != null)
@@ -3846,8 +3846,7 @@ namespace DrariRio.Viewers
       ClassCounter counter = summaryClassView.displayList[row] as ClassCounter;
       if(counter != null)
       {
-        CallNode_Func nextCallNode_Func = counter.callNode_Func;
-        this.ShowTreeNode(nextCallNode_Func);
+        this.ShowTreeNode(counter.callNode_Func);
         return;
       }
     }

@@ -99,7 +99,6 @@ namespace DrariRio.Viewers
 			}
 			case 8:
 			{
-				string eventName=TraceEvent.GetEventName(&pTraceEvent);
 				// Function-style events resolve data_0 as a function id, while app domain and
 				// assembly events call GetFunctionName with false.
 				if(pTraceEvent.type==(uint)TraceEventType.FunctionEnter
