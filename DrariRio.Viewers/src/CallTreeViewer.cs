@@ -732,12 +732,12 @@ namespace DrariRio.Viewers
       {
         uint size;
 
-        uint header = (*p).data_0;
+        uint hHeap = (*p).data_0;
 
         if((*p).type == TraceEvent.GenericFree)
-          header &= (uint) 65535;
+          hHeap &= (uint) 65535;
 
-        HeapCounter heapCounter = GetHeapCounter(header, false);
+        HeapCounter heapCounter = GetHeapCounter(hHeap, false);
         if(heapCounter == null) return false;
         if(heapCounter.OnHeapFree((*p).data_1, out size))
         {
@@ -852,8 +852,8 @@ namespace DrariRio.Viewers
               else
               {
                 string funcName = Main.commander.Exec("DbgSym.GetSymbolFromAddr",_retAddresses[i]) as string;
-                string fileName = string.Format("0x{0}",_retAddresses[i].ToString("X"));
-                _retNames[i] = string.Format("{0}, {1}",funcName,fileName);
+                string addressText = string.Format("0x{0}",_retAddresses[i].ToString("X"));
+                _retNames[i] = string.Format("{0}, {1}",funcName,addressText);
               }
             }
           }
@@ -3182,14 +3182,14 @@ namespace DrariRio.Viewers
         return null;
       }
 
-      public CallNode_Func(CallNode_Thread CallNode_Thread, uint functionId, bool bManaged)
+      public CallNode_Func(CallNode_Thread callNode_Thread, uint functionId, bool bManaged)
       {
         cNode++;
         this.displayRow = -1;
 
         this.bManaged = bManaged;
         this.functionId = functionId;
-        this.callNode_Thread = CallNode_Thread;
+        this.callNode_Thread = callNode_Thread;
 
         if(functionId != 0) this.callNode_Thread.cChild++;
         this.callNode_Thread.SetDirty();
@@ -3814,12 +3814,12 @@ namespace DrariRio.Viewers
 
     public void OnNativeStackTraceViewClk(int row, Point pt)
     {
-      StackTrace allocation = nativeStackTraceView.displayList[row] as StackTrace;
+      StackTrace stackTrace = nativeStackTraceView.displayList[row] as StackTrace;
       this.stackFunctionNamesView.Clear();
 
-      if(allocation != null)
+      if(stackTrace != null)
       {
-        String [] strings = allocation.RetNames;
+        String [] strings = stackTrace.RetNames;
         foreach(string name in strings)
         {
           stackFunctionNamesView.AddTop(new TextDisplayNode(name));
@@ -4223,16 +4223,16 @@ namespace DrariRio.Viewers
           {
             ArrayList showList = new ArrayList();
 
-            CallNode_Func callNode_Func2 = func;
+            CallNode_Func pathNode = func;
             while(true)
             {
-              showList.Add(callNode_Func2);
-              if(callNode_Func2.m_parent == null) break;
-              callNode_Func2 = callNode_Func2.m_parent;
+              showList.Add(pathNode);
+              if(pathNode.m_parent == null) break;
+              pathNode = pathNode.m_parent;
             }
 
-            showList.Add(callNode_Func2.callNode_Thread);
-            showList.Add(callNode_Func2.callNode_Thread.callNode_App);
+            showList.Add(pathNode.callNode_Thread);
+            showList.Add(pathNode.callNode_Thread.callNode_App);
             showList.Reverse();
 
             this.treeView.EnsureExpanded(showList);

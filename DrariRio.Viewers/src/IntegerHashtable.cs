@@ -226,10 +226,10 @@ namespace DrariRio.Viewers
 				// Couldn't find it. Create one.
 				if(type==null)
 					return null;
-				Pair p2=new Pair(key,System.Activator.CreateInstance(type));
-				bucket.Add(p2);
+				Pair newPair=new Pair(key,System.Activator.CreateInstance(type));
+				bucket.Add(newPair);
 				count++;
-				return p2.obj;
+				return newPair.obj;
 			}
 
 			set

@@ -73,14 +73,14 @@ namespace DrariRio.Viewers
 					return "";
 				// The first row has no predecessor, and a failed read of the previous event also
 				// leaves the delta at zero.
-				long m_nTime=0L;
+				long deltaTime=0L;
 				CTraceEvent prevEvent;
 				if(RowIndex>0)
 				{
 					if(fastBuffer.ReadAt((uint)RowIndex-1+lastExpiredCount,&prevEvent))
-						m_nTime=pTraceEvent.time64-prevEvent.time64;
+						deltaTime=pTraceEvent.time64-prevEvent.time64;
 				}
-				return viewerHost.GetTimeStr((ulong)m_nTime,debugInfo.GetClkFreq());
+				return viewerHost.GetTimeStr((ulong)deltaTime,debugInfo.GetClkFreq());
 			}
 			case 3:
 				return TraceEvent.GetEventName(&pTraceEvent);
