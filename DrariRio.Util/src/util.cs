@@ -17,7 +17,7 @@ namespace DrariRio.Util
 
 	}
 
-    public class Win32 // kernel32, GDIT32; already exists in x86 dev studio
+    public class Win32 // kernel32, gdi32; already exists in x86 dev studio
     {
         public const int GWL_STYLE = -16;
         public const int GWL_EXSTYLE = -20;
