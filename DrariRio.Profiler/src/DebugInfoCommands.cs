@@ -103,9 +103,7 @@ public void SlowBuffer_Detach()
 		m_file.Close();
 		m_file = null;
 	}
-	if (m_filename != null) {
-		m_filename = null;
-	}
+	m_filename = null;
 
 	clkFreq = 0;
 

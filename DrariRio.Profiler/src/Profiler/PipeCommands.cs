@@ -45,20 +45,16 @@ namespace DrariRio.Profiler
         [CommandInfo("Open a pipe for a dllName")]
         private void OpenForDll(uint processId, string dllName)
         {
-            string pipename = null;
-
             // Example: dllName "x" and processId 1234 give "gcServer_x_1234".
-            pipename = String.Format("gcServer_{0}_{1}", dllName, processId.ToString());
+            string pipename = String.Format("gcServer_{0}_{1}", dllName, processId.ToString());
             Open(pipename);
         }
         
         [CommandInfo("Open a client to a DrariRioPipeServer in another process")]
         private void OpenDrariRioClient(uint processId)
         {
-            string pipename = null;
-
             // Example: processId 1234 gives "DrariRioPipeServer_1234".
-            pipename = String.Format("DrariRioPipeServer_{0}", processId.ToString());
+            string pipename = String.Format("DrariRioPipeServer_{0}", processId.ToString());
             Open(pipename);
         }
 

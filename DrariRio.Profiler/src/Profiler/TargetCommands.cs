@@ -91,17 +91,14 @@ namespace DrariRio.Profiler
         [CommandInfo]
         public unsafe uint LaunchSuspended(string exFilename, string args, string folder, void* pEnvBlk)
         {
-            DebugApiLauncher dbg = null;
-            Thread thread = null;
-
             // Close resets the previous target's state first, so a failed launch does not leave
             // its ids, and its exit later does not reset the new one's.
             Close();
             this.bManagedApp = false;
-            dbg = new DebugApiLauncher(exFilename, args, folder, pEnvBlk);
+            DebugApiLauncher dbg = new DebugApiLauncher(exFilename, args, folder, pEnvBlk);
             // The launch runs on its own thread and is joined, so the call blocks until the ids
             // are set.
-            thread = new Thread(dbg.Run);
+            Thread thread = new Thread(dbg.Run);
             thread.Start();
             thread.Join();
             this.suspendedThreadId = dbg.suspendedThreadId;
