@@ -368,9 +368,8 @@ public virtual string GetFunctionName(uint functionId_or_address,
 		[MarshalAs(UnmanagedType.U1)] bool bManaged)
 {
 	string ret = null;
-	RunInfo rInfo = nativeInfo;
 	FuncInfo funcInfo = null;
-	if (rInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
+	if (nativeInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
 		ret = funcInfo.name;
 	}else {
 		ret = string.Format("unknown:0x{0}", functionId_or_address.ToString("x"));
@@ -386,8 +385,7 @@ public virtual void EditSrcFile(uint functionId_or_address,
 		return;
 	}
 	FuncInfo funcInfo = null;
-	RunInfo rInfo = nativeInfo;
-	if (rInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
+	if (nativeInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
 		ic.Exec("Main.EditSrcFile", funcInfo.srcFile, funcInfo.lineNum);
 	}
 }
@@ -397,9 +395,8 @@ public virtual string GetFunctionStatus(uint functionId_or_address,
 		[MarshalAs(UnmanagedType.U1)] bool bManaged)
 {
 	string ret = null;
-	RunInfo rInfo = nativeInfo;
 	FuncInfo funcInfo = null;
-	if (rInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
+	if (nativeInfo.funcInfoTable.TryGetValue(functionId_or_address, out funcInfo)) {
 		ret = funcInfo.status;
 	}else {
 		ret = string.Format("unknown:0x{0}", functionId_or_address.ToString("x"));
@@ -423,19 +420,15 @@ public virtual string GetGenericName(
 		string nameSpace,
 		uint nameId)
 {
-	string ret;
 	SortedDictionary<uint, string> genericSpace = null;
 	if (!genericNameSpaces.TryGetValue(nameSpace, out genericSpace)) {
-		ret = "<undefined nameSpace>";
-		return ret;
+		return "<undefined nameSpace>";
 	}
 	string name = null;
 	if (!genericSpace.TryGetValue(nameId, out name)) {
-		ret = "<undefined nameId>";
-		return ret;
+		return "<undefined nameId>";
 	}
-	ret = name;
-	return ret;
+	return name;
 }
 
 [DrariRio.Types.CommandInfo]
