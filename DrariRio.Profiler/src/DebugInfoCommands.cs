@@ -316,11 +316,11 @@ public virtual unsafe void Refresh()
 				nativeInfo.moduleInfoTable[moduleInfoId] = new ModuleInfo(moduleInfoId, Path.GetDirectoryName(filePath), Path.GetFileName(filePath), Path.GetExtension(filePath));
 			}else if (keyword == "ArrayClass") {
 				uint classId = (uint)p.ReadInt();
-				uint rankType = (uint)p.ReadInt();
+				uint elementClassId = (uint)p.ReadInt();
 
 				// GetClassInfo inserts a placeholder for an unseen element type, so an array
 				// class can be defined before its element class.
-				ClassInfo classInfo = GetClassInfo(rankType);
+				ClassInfo classInfo = GetClassInfo(elementClassId);
 				nativeInfo.classInfoTable[classId] = new ClassInfo("Array of " + classInfo.name, classInfo.superName, classInfo.size, false);
 			}else if (keyword == "GenericName") {
 				string key = p.GetWord();

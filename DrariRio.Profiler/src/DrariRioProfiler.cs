@@ -54,7 +54,7 @@ public class MyModule {
 		Module1.MyModule_Init(ic);
 		ic.AddCommandObject(new DummyDbgSym(ic));
 	}
-}//end member class MyModule
+}//end class MyModule
 
 }//end namespace Profiler
 
