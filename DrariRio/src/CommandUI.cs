@@ -144,7 +144,6 @@ namespace DrariRio
 		void AddCommandInfo(object commandObject, bool bExtendedCommands)
 		{
 			Type type = commandObject.GetType();
-			string sShortName = null;
 			// NonPublic is included because the command methods on this class are private.
 			BindingFlags binding = BindingFlags.IgnoreCase |
 				   	BindingFlags.Instance |
@@ -171,13 +170,6 @@ namespace DrariRio
 			// For every method
 			foreach (MethodInfo m in commandObject.GetType().GetMethods(binding))
 			{
-				// The short name is reset at the start of every method, so nothing from one method
-				// carries into the next.
-				if (sShortName != null)
-				{
-					sShortName = null; // for the next round of commands
-				}
-				
 				CommandInfo mci = Attribute.GetCustomAttribute(m, typeof(CommandInfo), false)  as CommandInfo;
 
 
