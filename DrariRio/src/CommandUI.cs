@@ -117,8 +117,7 @@ namespace DrariRio
 		[CommandInfo("", "", "Base commands only")]
 		void LoadLocalCommandChooser(object o, bool bExtended)
 		{
-			object[] a = { o };
-			LoadCommandChooserXX(a, bExtended);
+			LoadCommandChooserXX(new object[] { o }, bExtended);
 		}
 
 		/// <summary>
@@ -341,8 +340,7 @@ namespace DrariRio
 			StreamWriter stream = new StreamWriter(fileName);
 			for (int i = 0; i < history.Items.Count; i++)
 			{
-				string str = history.Items[i].ToString();
-				stream.WriteLine(str);
+				stream.WriteLine(history.Items[i].ToString());
 			}
 			stream.Close();
 		}
@@ -458,8 +456,7 @@ namespace DrariRio
 			// SelectedItem is null when the click falls on no item.
 			if (this.history.SelectedItem == null)
 				return;
-			string item = this.history.SelectedItem.ToString();
-			cb.Text = item;
+			cb.Text = this.history.SelectedItem.ToString();
 
 			cb.Focus();
 		}
@@ -482,8 +479,7 @@ namespace DrariRio
 			if (commandListView.SelectedItems.Count == 0)
 				return;
 			ListViewItem lvi = commandListView.SelectedItems[0];
-			string cmd = lvi.SubItems[1].Text;
-			cb.Text = cmd;
+			cb.Text = lvi.SubItems[1].Text;
 		}
 
 		void commandlistView_MouseDoubleClick(object sender, EventArgs e)

@@ -80,8 +80,7 @@ namespace DrariRio {
 			Main.viewerHost		=	this;
 			Main.viewerFactoryList	=	viewerFactoryList;
 			
-			Process p			    =   Process.GetCurrentProcess();
-			ic.SetVar("@FastBufferName", String.Format("FastBuffer_{0}", p.Id) );
+			ic.SetVar("@FastBufferName", String.Format("FastBuffer_{0}", Process.GetCurrentProcess().Id) );
 			ic.SetVar("@SlowBufferName", String.Format("SlowBuffer") );
 			ic.SetVar("@TrackDllLoad", "True");
 
@@ -577,9 +576,7 @@ namespace DrariRio {
 	    void
 	    MenuHit_Help(Object obj, EventArgs ea) {
 			MenuItem	mi				=	(MenuItem) obj;
-			string		theExe			=	Application.ExecutablePath;
-
-			string		theExePath		=	Path.GetDirectoryName(theExe);
+			string		theExePath		=	Path.GetDirectoryName(Application.ExecutablePath);
 
 			switch (mi.Text) {
 				case "DrariRio &Help"			:
@@ -657,8 +654,7 @@ namespace DrariRio {
 					string	theFile		=	Application.ExecutablePath;
 					DateTime theLdt		=	File.GetLastWriteTime(theFile);
 					
-					Assembly myAssembly 			= GetType().Assembly;
-        			AssemblyFileVersionAttribute asmVer = (AssemblyFileVersionAttribute) Attribute.GetCustomAttribute(myAssembly, typeof(AssemblyFileVersionAttribute), false);
+        			AssemblyFileVersionAttribute asmVer = (AssemblyFileVersionAttribute) Attribute.GetCustomAttribute(GetType().Assembly, typeof(AssemblyFileVersionAttribute), false);
 
 					string[]	verParts = asmVer.Version.Split('.');
 					string		infoStr  = "DrariRio x64 (beta)";

@@ -2062,8 +2062,7 @@ namespace DrariRio
 			toolTip1.SetToolTip(cb, "Press ENTER to set Trigger function");
 			if (e.KeyCode == Keys.Return)
 			{
-				string item = cb.Text;
-				SetTriggerFunc(item);
+				SetTriggerFunc(cb.Text);
 			}
 		}
 
@@ -2314,8 +2313,7 @@ namespace DrariRio
 			toolTip1.SetToolTip(cb, "Press ENTER to set Threshold Time");
 			if (e.KeyCode == Keys.Return)
 			{
-				string item = cb.Text;
-				this.SetThresholdTime(item);
+				this.SetThresholdTime(cb.Text);
 			}
 		}
 		
