@@ -1068,12 +1068,10 @@ namespace DrariRio {
 			const string		DTEClassName	=	"VisualStudio.DTE";
 
 			EnvDTE80.DTE2 myDTE;
-			{
-				try {
-					myDTE	=	(EnvDTE80.DTE2)Microsoft.VisualBasic.Interaction.GetObject(null, DTEClassName);
-				} catch (Exception) {
-					myDTE	=	(EnvDTE80.DTE2)Microsoft.VisualBasic.Interaction.CreateObject(DTEClassName, "");
-				}
+			try {
+				myDTE	=	(EnvDTE80.DTE2)Microsoft.VisualBasic.Interaction.GetObject(null, DTEClassName);
+			} catch (Exception) {
+				myDTE	=	(EnvDTE80.DTE2)Microsoft.VisualBasic.Interaction.CreateObject(DTEClassName, "");
 			}
 
 			myDTE.MainWindow.Visible						=	true;
