@@ -598,9 +598,9 @@ namespace DrariRio.Util
             Win32.RECT rc = new Win32.RECT();
 
             // For LVM_GETSUBITEMRECT the input RECT carries the subitem number in top and the
-            // rectangle kind in left. Zero there means LVIR_BOUNDS.
+            // rectangle kind in left.
             rc.top = iSubItem;
-            rc.left = 0;
+            rc.left = Win32.LVIR_BOUNDS;
             Win32.SendMessage(Handle, Win32.LVM_GETSUBITEMRECT, iItem, (int)(&rc));
             // Only the one cell's rectangle is invalidated, without erasing the background.
             Win32.InvalidateRect(Handle, &rc, false);
@@ -649,8 +649,8 @@ namespace DrariRio.Util
             UndeferItemCount();
             Win32.RECT rect = new Win32.RECT();
 
-            // On input, left selects the kind of rectangle. 0 is LVIR_BOUNDS, the whole row.
-            rect.left = 0;
+            // On input, left selects the kind of rectangle: LVIR_BOUNDS, the whole row.
+            rect.left = Win32.LVIR_BOUNDS;
             uint fExists =Win32.SendMessage(Handle, Win32.LVM_GETITEMRECT,i,(int)(&rect));
 
             rectangle = new Rectangle(rect.left, rect.top, rect.width(), rect.height());
