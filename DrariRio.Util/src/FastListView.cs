@@ -301,7 +301,7 @@ namespace DrariRio.Util
 
             // cbFormat index 0 is XML and 1 is CSV. For cbRows and cbCols, index 0 means all rows
             // or all columns.
-            DisplayNode.ExportType[] map = new DisplayNode.ExportType[] { DisplayNode.ExportType.xml, DisplayNode.ExportType.csv, default(DisplayNode.ExportType) };
+            DisplayNode.ExportType[] map = new DisplayNode.ExportType[] { DisplayNode.ExportType.xml, DisplayNode.ExportType.csv, DisplayNode.ExportType.csvExcel };
             Export(map[eo.cbFormat.SelectedIndex], sw, eo.cbRows.SelectedIndex == 0, eo.cbCols.SelectedIndex == 0);
             sw.Close();
         }
