@@ -260,21 +260,19 @@ namespace DrariRio
 				Stream stream = null;
 				try
 				{
-						{
-							filename = "userpref.xml";
-							SoapFormatter formatter = new SoapFormatter();
-							formatter.Binder = new Util.SavedTypesBinder(typeof(Globals).Assembly);
-							stream = File.OpenRead(filename);
+					filename = "userpref.xml";
+					SoapFormatter formatter = new SoapFormatter();
+					formatter.Binder = new Util.SavedTypesBinder(typeof(Globals).Assembly);
+					stream = File.OpenRead(filename);
 							
-							string fileVersion = (string) formatter.Deserialize(stream);
-							if (fileVersion == fileSettingsVersion)
-							{
-								ambientValues.autoCreatedViewers = (StringCollection) formatter.Deserialize(stream);
-								ambientValues.recentLaunches = (RecentNamesList) formatter.Deserialize(stream);
-								ambientValues.recentTraceFiles = (RecentNamesList) formatter.Deserialize(stream);
-								bFileRead = true;
-							}
-						}
+					string fileVersion = (string) formatter.Deserialize(stream);
+					if (fileVersion == fileSettingsVersion)
+					{
+						ambientValues.autoCreatedViewers = (StringCollection) formatter.Deserialize(stream);
+						ambientValues.recentLaunches = (RecentNamesList) formatter.Deserialize(stream);
+						ambientValues.recentTraceFiles = (RecentNamesList) formatter.Deserialize(stream);
+						bFileRead = true;
+					}
 				}
 				catch (Exception e)
 				{
