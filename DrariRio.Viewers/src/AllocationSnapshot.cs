@@ -534,8 +534,7 @@ namespace DrariRio.Viewers {
     }
 
     private void OnDetails (int row, Point pt) {
-      object o = mainView.displayList[row];
-      Snapshot.ClrObj clrObj = o as AllocationSnapshot.Snapshot.ClrObj;
+      Snapshot.ClrObj clrObj = mainView.displayList[row] as AllocationSnapshot.Snapshot.ClrObj;
       using (WaitCursor w = new WaitCursor())
         OnDetails (clrObj);
     }

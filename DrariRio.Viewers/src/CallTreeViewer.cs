@@ -1613,8 +1613,7 @@ namespace DrariRio.Viewers
 
     private void OnFunctionTreeClk(int row, Point pt)
     {
-      object dn = treeView.displayList[row];
-      CallNodeBase callNodeBase = dn as CallNodeBase;
+      CallNodeBase callNodeBase = treeView.displayList[row] as CallNodeBase;
       ShowTreeNodeDetail(callNodeBase);
     }
     
@@ -1807,8 +1806,7 @@ namespace DrariRio.Viewers
       {
         long threadTime = this.ThreadTime;
         if(threadTime == 0) return 0;
-        double result = this.TimeTotal * 1.0 / threadTime;
-        return result;
+        return this.TimeTotal * 1.0 / threadTime;
       }
 
       public virtual double GetPercentParentTime()
@@ -2126,8 +2124,7 @@ namespace DrariRio.Viewers
       public override double GetPercentParentTime()
       {
         if(this.callNode_App.TimeTotal == 0) return 1.0;
-        double result = this.TimeTotal * 1.0 / this.callNode_App.TimeTotal;
-        return result;
+        return this.TimeTotal * 1.0 / this.callNode_App.TimeTotal;
       }
 
       public override string GetColumnText(int col, object context)
@@ -3219,8 +3216,7 @@ namespace DrariRio.Viewers
         if(this.m_parent == null) parentTime = callNode_Thread.TimeTotal;
         else parentTime = m_parent.TimeTotal;
         if(parentTime == 0) return 1;
-        double result = this.TimeTotal * 1.0 / parentTime;
-        return result;
+        return this.TimeTotal * 1.0 / parentTime;
       }
 
       public override long GetValue(int col)
@@ -3977,9 +3973,7 @@ namespace DrariRio.Viewers
         CallNodeBase funcCNB = treeView.displayList[row] as CallNodeBase;
         if(menuItem.Text == "Summarize selected and its children")
         {
-          object dn = treeView.displayList[row];
-          CallNodeBase cnb = dn as CallNodeBase;
-          SetSummaryContext(cnb);
+          SetSummaryContext(funcCNB);
           return;
         }
 
@@ -4162,8 +4156,7 @@ namespace DrariRio.Viewers
         cb.SelectAll();
 
         FastTreeView ftv = (FastTreeView) summaryTabCtrl.TabPages[summaryTabCtrl.SelectedIndex].Controls[0];
-        int rowFound = -1;
-        rowFound = ftv.FindNext(ftv.GetSelectedItem(), s, new int[1], false);
+        int rowFound = ftv.FindNext(ftv.GetSelectedItem(), s, new int[1], false);
         if(rowFound >= 0 && ftv != null) 
           ftv.SelectItem(rowFound);
       }
@@ -4599,14 +4592,11 @@ namespace DrariRio.Viewers
             this.contextNode = this.curCallNode_App = CallNode_App.FastDeserializeTree(reader, 2);
           }
 
-          object obj = ser.Deserialize(stream);
-          this.checkpoints = (Stack <MyHeaps>) obj;
+          this.checkpoints = (Stack <MyHeaps>) ser.Deserialize(stream);
 
-          obj = ser.Deserialize(stream);
-          debugInfo = (IDebugInfo) obj;
+          debugInfo = (IDebugInfo) ser.Deserialize(stream);
 
-          obj = ser.Deserialize(stream);
-          stackTraceTable = (Dictionary<uint, StackTrace>) obj;
+          stackTraceTable = (Dictionary<uint, StackTrace>) ser.Deserialize(stream);
           if(stream != null) stream.Close();
 
           this.Text = "File: " + filename;

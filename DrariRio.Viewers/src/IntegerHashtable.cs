@@ -17,8 +17,7 @@ namespace DrariRio.Viewers
 		{
 			get
 			{
-				object o=base.Current;
-				IntegerHashtable.Pair p=o as IntegerHashtable.Pair;
+				IntegerHashtable.Pair p=base.Current as IntegerHashtable.Pair;
 				return p.obj;
 			}
 		}
