@@ -512,12 +512,10 @@ namespace DrariRio.Viewers
         {
           Allocation allocation = pMem == 0 ? null : allocations.RemoveR(pMem) as Allocation;
 
-          bool bAlreadyFreed = false;
-
           if(allocation != null)
           {
             allocation.OnNativeFree();
-            if(allocation.displayRow >= 0 || bAlreadyFreed)
+            if(allocation.displayRow >= 0)
               allocations.Add(0, allocation);
 
             this.byteFree += allocation.size;
@@ -4295,8 +4293,7 @@ namespace DrariRio.Viewers
       this.curCallNode_App = null;
       targetDepth= 0;
       contextNode = null;
-      summarizedNode
-        = null;
+      summarizedNode = null;
     }
 
     [CommandInfo]
