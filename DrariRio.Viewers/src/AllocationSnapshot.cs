@@ -391,17 +391,17 @@ namespace DrariRio.Viewers {
           case 1: {
               if (snapshot.prevSnapshot == null)
                 return count;
-              ClassCounter a = snapshot.prevSnapshot.classTable[classId] as ClassCounter;
-              return (long)count - (a == null ? 0 : a.count);
+              ClassCounter prevCounter = snapshot.prevSnapshot.classTable[classId] as ClassCounter;
+              return (long)count - (prevCounter == null ? 0 : prevCounter.count);
             }
           case 2: return count == 0 ? 0 : 1;
           case 3: {
               if (snapshot.prevSnapshot == null)
                 return count == 0 ? 0 : 1;
-              ClassCounter aa = snapshot.prevSnapshot.classTable[classId] as ClassCounter;
-              if (aa == null)
+              ClassCounter prevCounter = snapshot.prevSnapshot.classTable[classId] as ClassCounter;
+              if (prevCounter == null)
                 return count == 0 ? 0 : 1;
-              if (aa.count == 0)
+              if (prevCounter.count == 0)
                 return count == 0 ? 0 : 1;
               return count == 0 ? -1 : 0;
             }

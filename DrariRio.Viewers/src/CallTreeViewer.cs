@@ -2566,8 +2566,8 @@ namespace DrariRio.Viewers
         {
           case 4:
           case 7:
-            double time = GetValue(col) * 1e-5;
-            return ctv.viewerHost.GetPercentStr(time);
+            double percent = GetValue(col) * 1e-5;
+            return ctv.viewerHost.GetPercentStr(percent);
 
           case 3:
           case 5:
