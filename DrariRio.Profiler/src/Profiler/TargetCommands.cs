@@ -156,7 +156,6 @@ namespace DrariRio.Profiler
             {
                 // Unsubscribes so a later exit of the old process does not reset the state.
                 process.Exited -= new EventHandler(OnProcessExited);
-                process.Dispose();
                 process = null;
             }
             processName = "<none>";
